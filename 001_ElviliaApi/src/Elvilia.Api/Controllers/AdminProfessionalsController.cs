@@ -416,7 +416,7 @@ public class AdminProfessionalsController : ControllerBase
 
         profile.KycStatus = request.Status;
         profile.KycProvider = string.IsNullOrWhiteSpace(request.Provider) ? profile.KycProvider : request.Provider.Trim();
-        profile.KycVerifiedAt = request.Status == KycStatus.VERIFIED ? DateTime.UtcNow : null;
+        profile.KycVerifiedAt = request.Status == KycStatus.Verified ? DateTime.UtcNow : null;
 
         await _db.SaveChangesAsync(ct);
 

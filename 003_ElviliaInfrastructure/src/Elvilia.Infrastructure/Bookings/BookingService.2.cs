@@ -2,19 +2,16 @@ using Elvilia.Application.Bookings;
 using Elvilia.Application.Bookings.DTOs;
 using Elvilia.Domain.Entities;
 using Elvilia.Domain.Enums;
-using Elvilia.Infrastructure.Common;
-using Elvilia.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
 using System.Linq;
 // Ensure Ef.Attribute resolves to Elvilia.Domain.Entities.Attribute.
-using Attribute = Elvilia.Domain.Entities.Attribute;
 
 namespace Elvilia.Infrastructure.Bookings;
 
 public partial class BookingService : IBookingService
 {
 
-    public async Task<IReadOnlyList<BookingReplacementOptionDto>> GetReplacementOptionsAsync(
+    public async Task<IReadOnlyList<BookingReplacementOptionDto>> BuildReplacementOptionsAsync(
     Booking booking,
     int limit,
     CancellationToken ct)
@@ -37,7 +34,7 @@ public partial class BookingService : IBookingService
         .Where(ps => ps.IsActive
             && ps.ServiceId == source.ServiceId
             && ps.ProfessionalId != booking.ProfessionalId
-            && (booking.ServiceLocationType == ServiceLocationType.Home
+            && (booking.ServiceLocationType == ServiceLocationType.customer_address
                 ? ps.IsHomeService
                 : ps.IsInSalon))
         .Select(ps => new
@@ -89,7 +86,7 @@ public partial class BookingService : IBookingService
     // For bookings at the professional's place, resolve each replacement's active
     // location, preferring the primary one.
     Dictionary<Guid, ReplacementLocationInfo> replacementLocations;
-    if (booking.ServiceLocationType == ServiceLocationType.ProfessionalHome)
+    if (booking.ServiceLocationType == ServiceLocationType.professional_location)
     {
         replacementLocations = await _db.ProfessionalLocations.AsNoTracking()
             .Where(l => professionalIds.Contains(l.ProfessionalId) && l.IsActive)
@@ -131,7 +128,7 @@ public partial class BookingService : IBookingService
 
         long? professionalLocationId = null;
         string? professionalLocationAddress = null;
-        if (booking.ServiceLocationType == ServiceLocationType.ProfessionalHome)
+        if (booking.ServiceLocationType == ServiceLocationType.professional_location)
         {
             if (!replacementLocations.TryGetValue(candidate.ProfessionalId, out var replacementLocation))
                 continue;

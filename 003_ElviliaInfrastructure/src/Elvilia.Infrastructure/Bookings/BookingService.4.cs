@@ -9,12 +9,9 @@ using Elvilia.Domain.Enums;
 using Elvilia.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 
-public partial class BookingService(AppDbContext db, IFileStorage fileStorage) : IBookingService
+public partial class BookingService : IBookingService
 {
-    private readonly AppDbContext _db = db;
-    private readonly IFileStorage _fileStorage = fileStorage;
-
-    public async Task<AdminBookingListResponseDto> AdminListAsync(BookingListQueryRequest request, CancellationToken ct)
+    private async Task<AdminBookingListResponseDto> GetBookingsListAsync(Func<IQueryable<Booking>, IQueryable<Booking>> filter, CancellationToken ct, BookingListQueryRequest request)
     {
         var page = request.Page < 1 ? 1 : request.Page;
         var pageSize = request.PageSize < 1 ? 20 : request.PageSize;
@@ -29,7 +26,7 @@ public partial class BookingService(AppDbContext db, IFileStorage fileStorage) :
             parsedStatus = s;
         }
 
-        var baseFilter = _db.Bookings.AsNoTracking();
+        var baseFilter = filter(_db.Bookings.AsNoTracking());
         if (parsedStatus.HasValue)
             baseFilter = baseFilter.Where(b => (int)b.Status == (int)parsedStatus.Value);
 

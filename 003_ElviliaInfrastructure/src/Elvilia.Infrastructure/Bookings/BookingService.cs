@@ -38,7 +38,7 @@ public partial class BookingService : IBookingService
         await EnsureCustomerExists(customerId, ct);
 
         var professionalService = await GetProfessionalService(request.ProfessionalId, request.ProfessionalServiceId, ct);
-        var serviceName = await GetServiceNameAsync(professionalService.ServiceId, ct);
+        var serviceName = await GetServicePublicNameAsync(professionalService.ServiceId, ct);
         ValidateLocationType(request.ServiceLocationType, professionalService);
 
         await ValidateLocationRefs(customerId, request.ProfessionalId, request.ServiceLocationType, request.CustomerAddressId, request.ProfessionalLocationId, ct);

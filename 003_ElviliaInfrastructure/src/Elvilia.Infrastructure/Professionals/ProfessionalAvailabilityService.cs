@@ -3,6 +3,7 @@ using Elvilia.Application.Professionals;
 using Elvilia.Application.Professionals.DTOs;
 using Elvilia.Application.Professionals.Requests;
 using Elvilia.Domain.Entities;
+using Elvilia.Domain.Enums;
 using Elvilia.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 
@@ -119,7 +120,7 @@ public class ProfessionalAvailabilityService : IProfessionalAvailabilityService
         var bookings = await _db.Bookings
             .AsNoTracking()
             .Where(b => b.ProfessionalId == professionalId
-                        && b.Status != BookingStatus.Cancelled
+                        && b.Status != BookingStatus.cancelled
                         && b.ScheduledEndUtc > fromUtc
                         && b.ScheduledStartUtc < toUtc)
             .Select(b => new { Start = b.ScheduledStartUtc, End = b.ScheduledEndUtc ?? b.ScheduledStartUtc })

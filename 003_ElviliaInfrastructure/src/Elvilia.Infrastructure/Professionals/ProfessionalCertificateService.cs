@@ -141,7 +141,7 @@ public class ProfessionalCertificateService : IProfessionalCertificateService
             .ToListAsync(ct);
 
         var approvedTypeIds = (await _db.ProfessionalKycDocuments.AsNoTracking()
-            .Where(d => d.ProfessionalId == professionalId && d.Status == KycDocStatus.Approved)
+            .Where(d => d.ProfessionalId == professionalId && d.Status == KycDocumentStatus.Approved)
             .Select(d => d.DocumentTypeId)
             .Distinct()
             .ToListAsync(ct))

@@ -23,13 +23,13 @@ namespace Elvilia.Infrastructure.Referrals
             if (oldStatus == newStatus)
                 return;
 
-            if (newStatus == BookingStatus.Completed)
+            if (newStatus == BookingStatus.completed)
             {
                 await CreateCommissionIfEligibleAsync(booking, ct);
                 return;
             }
 
-            if (newStatus is BookingStatus.Cancelled or BookingStatus.Refunded or BookingStatus.Failed or BookingStatus.Expired or BookingStatus.Rejected)
+            if (newStatus is BookingStatus.cancelled or BookingStatus.refunded or BookingStatus.failed or BookingStatus.expired or BookingStatus.rejected)
             {
                 await ReverseCommissionForBookingAsync(booking, actorId, reason, ct);
             }
@@ -168,7 +168,7 @@ namespace Elvilia.Infrastructure.Referrals
                     .AsNoTracking()
                     .AnyAsync(x => x.CustomerId == booking.CustomerId
                                    && x.Id != booking.Id
-                                   && x.Status == BookingStatus.Completed, ct);
+                                   && x.Status == BookingStatus.completed, ct);
                 if (hasPrevCompleted)
                     return;
             }

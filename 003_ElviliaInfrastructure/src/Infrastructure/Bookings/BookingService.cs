@@ -10,7 +10,7 @@ namespace Elvilia.Infrastructure.Bookings
 
     public partial class BookingService : IBookingService
     {
-        public async Task<BookingDto> GetByIdAsync(Guid bookingId, CancellationToken ct)
+        private async Task<BookingDto> GetByIdInternal(Guid bookingId, CancellationToken ct)
         {
             var booking = await _db.Bookings
                 .AsNoTracking()

@@ -206,11 +206,11 @@ public class AdminCustomersController : ControllerBase
             .Select(g => new AdminCustomerBookingSummaryDto
             {
                 Total = g.Count(),
-                Pending = g.Count(x => x.Status == BookingStatus.Pending),
-                Accepted = g.Count(x => x.Status == BookingStatus.Accepted),
-                InProgress = g.Count(x => x.Status == BookingStatus.InProgress),
-                Completed = g.Count(x => x.Status == BookingStatus.Completed),
-                Cancelled = g.Count(x => x.Status == BookingStatus.Cancelled),
+                Pending = g.Count(x => x.Status == BookingStatus.pending),
+                Accepted = g.Count(x => x.Status == BookingStatus.accepted),
+                InProgress = g.Count(x => x.Status == BookingStatus.in_progress),
+                Completed = g.Count(x => x.Status == BookingStatus.completed),
+                Cancelled = g.Count(x => x.Status == BookingStatus.cancelled),
                 LastBookingAt = g.Max(x => x.CreatedAt),
             })
             .FirstOrDefaultAsync(ct) ?? new AdminCustomerBookingSummaryDto();

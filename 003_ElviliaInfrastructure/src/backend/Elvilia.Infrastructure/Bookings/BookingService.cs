@@ -1,18 +1,15 @@
 using Elvilia.Application.Bookings;
 using Elvilia.Application.Bookings.DTOs;
-using Elvilia.Application.Opinions;
-using Elvilia.Domain.Common;
 using Elvilia.Domain.Entities;
 using Elvilia.Infrastructure.Data;
-using Elvilia.Infrastructure.Opinions;
 using Microsoft.EntityFrameworkCore;
 
 namespace Elvilia.Infrastructure.Bookings;
 
 public partial class BookingService : IBookingService
 {
-    private async Task<(int freeCancellationHours, string latePenaltyType, decimal latePenaltyValue)>
-        GetProfessionalCancellationPolicy(Guid professionalId, CancellationToken ct)
+    private async Task<(int Hours, string PenaltyType, decimal PenaltyValue)>
+        GetProfessionalCancellationPolicySnapshotAsync(Guid professionalId, CancellationToken ct)
     {
         var policy = await _db.ProfessionalProfiles
             .AsNoTracking()

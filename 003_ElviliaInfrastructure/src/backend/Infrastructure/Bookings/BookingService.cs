@@ -23,17 +23,17 @@ public partial class BookingService : IBookingService
         }
 
         BookingStatus oldStatus = booking.Status;
-        if (booking.Status is BookingStatus.Completed or BookingStatus.Cancelled)
+        if (booking.Status is BookingStatus.completed or BookingStatus.cancelled)
         {
             throw new AppException(400, "No se puede reasignar una reserva finalizada o cancelada.");
         }
 
         int bookingQuantity = await GetBookingQuantityAsync(booking.Id, ct);
         ServiceLocationType locationType = request.ServiceLocationType ?? booking.ServiceLocationType;
-        long? customerAddressId = locationType == ServiceLocationType.Home
+        long? customerAddressId = locationType == ServiceLocationType.customer_address
             ? request.CustomerAddressId ?? booking.CustomerAddressId
             : null;
-        long? professionalLocationId = locationType == ServiceLocationType.InSalon
+        long? professionalLocationId = locationType == ServiceLocationType.professional_location
             ? request.ProfessionalLocationId ?? booking.ProfessionalLocationId
             : null;
         var scheduledStartUtc = request.ScheduledStartUtc ?? booking.ScheduledStartUtc;
@@ -76,7 +76,7 @@ public partial class BookingService : IBookingService
         booking.DiscountCurrencyId = quote.DiscountCurrencyId;
         booking.TotalAmount = quote.TotalAmount;
         booking.TotalCurrencyId = quote.TotalCurrencyId;
-        booking.Status = BookingStatus.Reassigned;
+        booking.Status = BookingStatus.reassigned;
         booking.BaseCurrencyId = quote.TotalCurrencyId;
         booking.BaseTotalAmount = quote.TotalAmount;
         booking.FxRateToBase = 1m;
@@ -240,9 +240,9 @@ public partial class BookingService : IBookingService
         var hasBooked = await _db.Bookings
             .AsNoTracking()
             .AnyAsync(b => b.ProfessionalId == professionalId &&
-                           (b.Status == Elvilia.Domain.Enums.BookingStatus.PendingConfirmation ||
-                            b.Status == Elvilia.Domain.Enums.BookingStatus.Confirmed ||
-                            b.Status == Elvilia.Domain.Enums.BookingStatus.InProgress) &&
+                           (b.Status == Elvilia.Domain.Enums.BookingStatus.awaiting_confirmation ||
+                            b.Status == Elvilia.Domain.Enums.BookingStatus.confirmed ||
+                            b.Status == Elvilia.Domain.Enums.BookingStatus.in_progress) &&
                            b.ScheduledEndUtc.HasValue &&
                            b.ScheduledStartUtc < endUtc && b.ScheduledEndUtc.Value > startUtc, ct);
         if (hasBooked)
@@ -292,7 +292,7 @@ public partial class BookingService : IBookingService
             }
         }
 
-        status = BookingStatus.PendingConfirmation;
+        status = BookingStatus.awaiting_confirmation;
         return false;
     }
 
@@ -307,17 +307,17 @@ public partial class BookingService : IBookingService
         {
             return current switch
             {
-                BookingStatus.PendingConfirmation => next is BookingStatus.Confirmed or BookingStatus.Cancelled,
-                BookingStatus.Confirmed => next is BookingStatus.InProgress or BookingStatus.Cancelled,
-                BookingStatus.InProgress => next is BookingStatus.Completed,
+                BookingStatus.awaiting_confirmation => next is BookingStatus.confirmed or BookingStatus.cancelled,
+                BookingStatus.confirmed => next is BookingStatus.in_progress or BookingStatus.cancelled,
+                BookingStatus.in_progress => next is BookingStatus.completed,
                 _ => false
             };
         }
 
         return current switch
         {
-            BookingStatus.PendingConfirmation => next is BookingStatus.Cancelled,
-            BookingStatus.Confirmed => next is BookingStatus.Cancelled,
+            BookingStatus.awaiting_confirmation => next is BookingStatus.cancelled,
+            BookingStatus.confirmed => next is BookingStatus.cancelled,
             _ => false
         };
     }
@@ -351,12 +351,12 @@ public partial class BookingService : IBookingService
 
     private static void ValidateLocationType(ServiceLocationType locationType, ProfessionalService service)
     {
-        if (locationType == ServiceLocationType.Home && !service.IsHomeService)
+        if (locationType == ServiceLocationType.customer_address && !service.IsHomeService)
         {
             throw new AppException(400, "El servicio no está disponible a domicilio.");
         }
 
-        if (locationType == ServiceLocationType.InSalon && !service.IsInSalon)
+        if (locationType == ServiceLocationType.professional_location && !service.IsInSalon)
         {
             throw new AppException(400, "El servicio no está disponible en salón.");
         }
@@ -370,7 +370,7 @@ public partial class BookingService : IBookingService
         long? professionalLocationId,
         CancellationToken ct)
     {
-        if (locationType == ServiceLocationType.Home)
+        if (locationType == ServiceLocationType.customer_address)
         {
             if (!customerAddressId.HasValue)
             {
@@ -387,7 +387,7 @@ public partial class BookingService : IBookingService
             }
         }
 
-        if (locationType == ServiceLocationType.InSalon)
+        if (locationType == ServiceLocationType.professional_location)
         {
             if (!professionalLocationId.HasValue)
             {
@@ -479,7 +479,7 @@ public partial class BookingService : IBookingService
         long? professionalLocationId,
         CancellationToken ct)
     {
-        if (locationType == ServiceLocationType.Home && customerAddressId.HasValue)
+        if (locationType == ServiceLocationType.customer_address && customerAddressId.HasValue)
         {
             return await _db.UserAddresses
                 .AsNoTracking()
@@ -488,7 +488,7 @@ public partial class BookingService : IBookingService
                 .FirstOrDefaultAsync(ct);
         }
 
-        if (locationType == ServiceLocationType.InSalon && professionalLocationId.HasValue)
+        if (locationType == ServiceLocationType.professional_location && professionalLocationId.HasValue)
         {
             return await _db.ProfessionalLocations
                 .AsNoTracking()

@@ -432,7 +432,7 @@ public class AuthService : IAuthService
             DocumentNumber = request.DocumentNumber,
             RatingAvg = 0m,
             RatingCount = 0,
-            KycStatus = Elvilia.Domain.Enums.KycStatus.pending,
+            KycStatus = Elvilia.Domain.Enums.KycStatus.Pending,
             CreatedAt = DateTime.UtcNow
         };
         _db.ProfessionalProfiles.Add(profile);

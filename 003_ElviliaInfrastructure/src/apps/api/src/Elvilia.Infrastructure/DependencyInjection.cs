@@ -58,7 +58,11 @@ public static class DependencyInjection
         services.AddDbContext<AppDbContext>((sp, options) =>
         {
             var dataSource = sp.GetRequiredService<NpgsqlDataSource>();
-            options.UseNpgsql(dataSource);
+            options.UseNpgsql(dataSource, o => o
+                .MapEnum<KycStatus>("kyc_status")
+                .MapEnum<KycDocumentStatus>("kyc_document_status")
+                .MapEnum<BookingStatus>("booking_status")
+                .MapEnum<ServiceLocationType>("service_location_type"));
         });
 
         services.Configure<EmailOptions>(configuration.GetSection("Email"));
@@ -84,7 +88,7 @@ public static class DependencyInjection
         services.AddScoped<IAuthService, AuthService>();
         services.AddScoped<IBookingService, BookingService>();
         services.AddScoped<ICustomerService, CustomerService>();
-        services.AddScoped<IProfessionalService, ProfessionalService>();
+        services.AddScoped<IProfessionalService, Elvilia.Infrastructure.Professionals.ProfessionalService>();
         services.AddScoped<IProfessionalKycService, ProfessionalKycService>();
         services.AddScoped<IProfessionalCertificateService, ProfessionalCertificateService>();
         services.AddScoped<IProfessionalServiceAreaService, ProfessionalServiceAreaService>();

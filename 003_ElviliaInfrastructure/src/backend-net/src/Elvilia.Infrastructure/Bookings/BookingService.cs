@@ -53,15 +53,6 @@ public partial class BookingService : IBookingService
         }
     }
 
-    private async Task<string> GetServiceNameAsync(int serviceId, CancellationToken ct)
-    {
-        var svc = await _db.Services.AsNoTracking()
-            .Where(s => s.Id == serviceId)
-            .Select(s => s.Name)
-            .FirstOrDefaultAsync(ct);
-        return string.IsNullOrWhiteSpace(svc) ? "Servicio" : svc;
-    }
-
     public async Task<BookingDto> CancelAsync(
         Guid bookingId,
         Guid actorId,

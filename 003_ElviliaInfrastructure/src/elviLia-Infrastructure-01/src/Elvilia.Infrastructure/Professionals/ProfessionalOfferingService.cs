@@ -66,7 +66,7 @@ public class ProfessionalOfferingService : IProfessionalOfferingService
             throw new AppException(409,
                 $"El servicio ya existe para el profesional: {string.Join(',', existingIds)}");
 
-        var entities = request.Services.Select(s => new ProfessionalService
+        var entities = request.Services.Select(s => new Elvilia.Domain.Entities.ProfessionalService
         {
             ProfessionalId  = professionalId,
             ServiceId       = s.ServiceId,
@@ -418,7 +418,7 @@ public class ProfessionalOfferingService : IProfessionalOfferingService
     }
 
     private static ProfessionalServiceDto MapDto(
-        ProfessionalService ps,
+        Elvilia.Domain.Entities.ProfessionalService ps,
         Service service,
         IEnumerable<ServiceI18n> translations,
         string? locale,

@@ -1,0 +1,3 @@
+namespace Elvilia.Application.Auth;
+
+public record AuthResult(string AccessToken, DateTimeOffset AccessExpires, string RefreshToken, DateTimeOffset RefreshExpires);

@@ -1,0 +1,8 @@
+namespace Elvilia.Domain.Enums;
+
+public enum KycStatus
+{
+    Pending,
+    Verified,
+    Unverified
+}

@@ -1,0 +1,7 @@
+namespace Elvilia.Domain.Enums;
+
+public enum ServiceLocationType
+{
+    customer_address,
+    professional_location
+}
