@@ -1,4 +1,3 @@
-using Elvilia.Application.Bookings.Validation;
 using Elvilia.Domain.Enums;
 
 namespace Elvilia.Api.Controllers;

@@ -1,4 +1,3 @@
-using Elvilia.Application.Auth.Services;
 using Elvilia.Application.Professionals.DTOs;
 using Elvilia.Application.Services;
 using Elvilia.Application.Services.DTOs;

@@ -74,13 +74,13 @@ public class ProfessionalsCatalogController : ControllerBase
         var profileQuery = from p in _db.ProfessionalProfiles.AsNoTracking()
             join u in _db.Users.AsNoTracking() on p.UserId equals u.Id
             where serviceQuery.Any(x => x.ps.ProfessionalId == p.UserId)
-            select new { p, u, p.ServiceCityId, u.SchedulingTimezone };
+            select new { p, u, p.CityId, u.SchedulingTimezone };
 
-        if (cityId.HasValue) profileQuery = profileQuery.Where(x => x.ServiceCityId == cityId);
+        if (cityId.HasValue) profileQuery = profileQuery.Where(x => x.CityId == cityId);
         if (!string.IsNullOrWhiteSpace(q))
         {
             var term = $"%{q.Trim()}%";
-            profileQuery = profileQuery.Where(x => EF.Functions.ILike(x.p.Description ?? "", term) || EF.Functions.ILike(x.u.FullName ?? "", term));
+            profileQuery = profileQuery.Where(x => EF.Functions.ILike(x.p.Bio ?? "", term) || EF.Functions.ILike(x.u.FullName ?? "", term));
         }
 
         var totalCount = await profileQuery.CountAsync(ct);
@@ -90,8 +90,8 @@ public class ProfessionalsCatalogController : ControllerBase
             .Select(x => new ProfessionalCatalogItemDto(
                 x.p.UserId,
                 x.u.FullName,
-                x.p.Description,
-                x.u.PhotoKey,
+                x.p.Bio,
+                x.p.ProfileImageUrl,
                 new List<ProfessionalCategoryDto>(),
                 null,
                 null,
@@ -101,7 +101,7 @@ public class ProfessionalsCatalogController : ControllerBase
         foreach (var item in items)
         {
             if (!string.IsNullOrEmpty(item.PhotoUrl))
-                item.PhotoUrl = await _fileStorage.GetPublicUrlAsync(item.PhotoUrl, ct);
+                item.PhotoUrl = await _fileStorage.GetReadUrlAsync(item.PhotoUrl, ct);
         }
 
         var professionalIds = items.Select(i => i.Id).ToList();
@@ -126,14 +126,14 @@ public class ProfessionalsCatalogController : ControllerBase
 
             var serviceIds = srcProfServices.Select(s => s.ServiceId).Distinct().ToList();
             var serviceDefs = await _db.Services.AsNoTracking().Where(s => serviceIds.Contains(s.Id)).ToListAsync(ct);
-            var translations = await _db.ServiceI18n.AsNoTracking().Where(t => serviceIds.Contains(t.ServiceId)).ToListAsync(ct);
+            var translations = await _db.ServicesI18n.AsNoTracking().Where(t => serviceIds.Contains(t.ServiceId)).ToListAsync(ct);
             var serviceDefLookup = serviceDefs.ToDictionary(s => s.Id, s => s);
 
             var currencyMap = await (from p in _db.ProfessionalProfiles.AsNoTracking()
                     where professionalIds.Contains(p.UserId)
                     from c in _db.Cities.AsNoTracking()
-                    where c.Id == p.ServiceCityId
-                    join cc in _db.CountryCurrencies.AsNoTracking() on c.CountryId equals cc.CountryId
+                    where c.Id == p.CityId
+                    join cc in _db.CountryCurrencies.AsNoTracking() on p.CountryId equals cc.CountryId
                     join i in _db.Currencies.AsNoTracking() on cc.CurrenciesId equals i.Id
                     where cc.IsActive
                     select new { p.UserId, i.Code })
@@ -156,12 +156,12 @@ public class ProfessionalsCatalogController : ControllerBase
         {
             var scheduleRows = await _db.ProfessionalSchedules.AsNoTracking()
                 .Where(s => professionalIds.Contains(s.ProfessionalId))
-                .Select(s => new { s.ProfessionalId, s.DayOfWeek, s.OpenTime, s.CloseTime })
+                .Select(s => new { s.ProfessionalId, s.DayOfWeek, s.StartTime, s.EndTime })
                 .ToListAsync(ct);
 
             var scheduleByProfessional = scheduleRows
                 .GroupBy(s => s.ProfessionalId)
-                .ToDictionary(g => g.Key, g => g.Select(x => new WeeklyAvailabilityDto { DayOfWeek = x.DayOfWeek, OpenTime = x.OpenTime.ToString(@"hh\:mm"), CloseTime = x.CloseTime.ToString(@"hh\:mm"), IsClosed = false }).ToList());
+                .ToDictionary(g => g.Key, g => g.Select(x => new WeeklyAvailabilityDto { DayOfWeek = x.DayOfWeek, OpenTime = x.StartTime.ToString(@"hh\:mm"), CloseTime = x.EndTime.ToString(@"hh\:mm"), IsClosed = false }).ToList());
 
             foreach (var item in items)
                 item.Schedule = scheduleByProfessional.TryGetValue(item.Id, out var days) ? days : new List<WeeklyAvailabilityDto>();

@@ -1,4 +1,3 @@
-using Elvilia.Application.Applications;
 using Elvilia.Application.Exceptions;
 using Elvilia.Application.Files;
 using Elvilia.Application.Professionals;

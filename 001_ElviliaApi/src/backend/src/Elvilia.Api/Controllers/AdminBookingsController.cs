@@ -175,8 +175,8 @@ public class AdminBookingsController : ControllerBase
 
         var result = await _bookingService.CancelAsync(
             bookingId: id,
-            actorUserId: adminUserId,
-            canCancelAsCustomer: false,
+            actorId: adminUserId,
+            isProfessional: false,
             isAdmin: true,
             request: request,
             ct: ct);
@@ -196,8 +196,8 @@ public class AdminBookingsController : ControllerBase
 
         var result = await _bookingService.RefundAsync(
             bookingId: id,
-            actorUserId: adminUserId,
-            canCancelAsCustomer: false,
+            actorId: adminUserId,
+            isProfessional: false,
             isAdmin: true,
             request: request,
             ct: ct);
@@ -214,8 +214,8 @@ public class AdminBookingsController : ControllerBase
 
         var result = await _bookingService.GetFinancialSummaryAsync(
             bookingId: id,
-            actorUserId: adminUserId,
-            canReadAsCustomer: false,
+            actorId: adminUserId,
+            isProfessional: false,
             isAdmin: true,
             ct: ct);
         return Ok(result);
