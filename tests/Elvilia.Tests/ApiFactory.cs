@@ -106,6 +106,45 @@ public static class Http
     }
 }
 
+public record Place(int CurrencyId, int CountryId, int RegionId, int CityId);
+
+public static class Setup
+{
+    /// <summary>Creates a currency, an active country, region and city through the admin geo routes.</summary>
+    public static async Task<Place> Place(this ApiFactory factory, string adminToken, string iso2)
+    {
+        var client = factory.As(adminToken);
+        var currency = await client.Post("/admin/geo/currencies",
+            new { code = iso2 + "D", name = "Moneda " + iso2, symbol = "$", decimalDigits = 2 }).Json(201);
+        var currencyId = currency.GetProperty("id").GetInt32();
+        var country = await client.Post("/admin/geo/countries",
+            new { iso2, iso3 = iso2 + "X", name = "País " + iso2, defaultCurrencyId = currencyId, isActive = true }).Json(201);
+        var countryId = country.GetProperty("id").GetInt32();
+        var region = await client.Post($"/admin/geo/countries/{countryId}/regions", new { name = "Región " + iso2, isActive = true }).Json(201);
+        var regionId = region.GetProperty("id").GetInt32();
+        var city = await client.Post($"/admin/geo/regions/{regionId}/cities",
+            new { name = "Ciudad " + iso2, lat = -12.05m, lng = -77.04m, isActive = true }).Json(201);
+        return new Place(currencyId, countryId, regionId, city.GetProperty("id").GetInt32());
+    }
+
+    /// <summary>Registers a professional in the place; returns its access token and user id.</summary>
+    public static async Task<(string Token, Guid Id)> Professional(this ApiFactory factory, string email, Place place)
+    {
+        var auth = await factory.CreateClient().Post("/auth/register-professional", new
+        {
+            email, password = "Secreto123!", countryId = place.CountryId, cityId = place.CityId,
+            fullAddress = "Av. Larco 123", defaultCurrencyId = place.CurrencyId, isIndividual = true,
+            firstName = "Luz", lastName = "Paz"
+        }).Json();
+        var token = auth.GetProperty("accessToken").GetString()!;
+        return (token, factory.UserId(token));
+    }
+
+    /// <summary>The user id (claim sub) of an access token.</summary>
+    public static Guid UserId(this ApiFactory factory, string token)
+        => Guid.Parse(new System.IdentityModel.Tokens.Jwt.JwtSecurityTokenHandler().ReadJwtToken(token).Subject);
+}
+
 public static class Readme
 {
     /// <summary>The README's SQL statement that makes ana@example.com an admin.</summary>
