@@ -54,8 +54,12 @@ public class MailBox : IEmailSender
 {
     public readonly List<(string To, string Subject, string Body)> Sent = new();
 
+    /// <summary>A recipient whose mail fails, as an unreachable server would.</summary>
+    public string? FailFor;
+
     public Task SendAsync(string toEmail, string subject, string body, CancellationToken ct = default)
     {
+        if (toEmail == FailFor) throw new InvalidOperationException("SMTP caído");
         lock (Sent) Sent.Add((toEmail, subject, body));
         return Task.CompletedTask;
     }
@@ -71,7 +75,7 @@ public static class Http
         var response = await pending;
         var text = await response.Content.ReadAsStringAsync();
         Assert.True((int)response.StatusCode == expected, $"{(int)response.StatusCode} {text}");
-        return text.Length == 0 ? default : JsonDocument.Parse(text).RootElement.Clone();
+        return text.Length == 0 || text[0] is not ('{' or '[') ? default : JsonDocument.Parse(text).RootElement.Clone();
     }
 
     public static Task<HttpResponseMessage> Post(this HttpClient client, string url, object body)
