@@ -42,6 +42,11 @@ app.Use(async (context, next) =>
         context.Response.StatusCode = ex.StatusCode;
         await context.Response.WriteAsJsonAsync(new { message = ex.Message });
     }
+    catch (UnauthorizedAccessException ex) when (!context.Response.HasStarted)
+    {
+        context.Response.StatusCode = StatusCodes.Status403Forbidden;
+        await context.Response.WriteAsJsonAsync(new { message = ex.Message });
+    }
 });
 
 using (var scope = app.Services.CreateScope())
