@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Elvilia.Domain.Enums;
 using Elvilia.Infrastructure.Data;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
@@ -109,12 +110,12 @@ public class AdminDashboardController : ControllerBase
         // Backend enum: Completed = 3, Cancelled = 4.
         var bookingsCompletedWeek = await _db.Bookings
             .AsNoTracking()
-            .Where(b => b.ScheduledStartUtc >= weekStartUtc && b.ScheduledStartUtc < tomorrowUtc && (int)b.Status == 3)
+            .Where(b => b.ScheduledStartUtc >= weekStartUtc && b.ScheduledStartUtc < tomorrowUtc && b.Status == BookingStatus.completed)
             .CountAsync(ct);
 
         var bookingsCancelledWeek = await _db.Bookings
             .AsNoTracking()
-            .Where(b => b.ScheduledStartUtc >= weekStartUtc && b.ScheduledStartUtc < tomorrowUtc && (int)b.Status == 4)
+            .Where(b => b.ScheduledStartUtc >= weekStartUtc && b.ScheduledStartUtc < tomorrowUtc && b.Status == BookingStatus.cancelled)
             .CountAsync(ct);
 
         // Operational buckets.
@@ -204,8 +205,8 @@ public class AdminDashboardController : ControllerBase
                 Date = g.Key,
                 Total = g.Count(),
                 // Backend enum values: Completed = 3, Cancelled = 4.
-                Completed = g.Count(x => (int)x.Status == 3),
-                Cancelled = g.Count(x => (int)x.Status == 4),
+                Completed = g.Count(x => x.Status == BookingStatus.completed),
+                Cancelled = g.Count(x => x.Status == BookingStatus.cancelled),
             })
             .ToListAsync(ct);
 
