@@ -20,8 +20,8 @@ public class AdminPaymentsController : ControllerBase
 
     [HttpGet("requests")]
     public async Task<ActionResult<PagedOfflinePaymentRequestsDto>> GetInbox(
-        [FromQuery] string status,
-        [FromQuery] string requestType,
+        [FromQuery] string? status,
+        [FromQuery] string? requestType,
         [FromQuery] int page = 1,
         [FromQuery] int pageSize = 20,
         CancellationToken ct = default)
