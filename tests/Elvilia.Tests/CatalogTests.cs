@@ -1,0 +1,268 @@
+using System.Net.Http.Headers;
+using System.Text.Json;
+using Xunit;
+
+namespace Elvilia.Tests;
+
+[Collection("api")]
+public class CatalogTests(ApiFactory api)
+{
+    private record Offer(HttpClient Admin, Place Place, int CategoryId, int ServiceId, Guid ProfessionalId, HttpClient Professional);
+
+    [Fact]
+    public async Task Categories_are_listed_read_updated_and_deleted()
+    {
+        var admin = api.As(await api.Admin("categorias@geo.test"));
+        var parent = await Category(admin, "hcat", "Hojas");
+        var child = (await admin.Post("/service-categories", new { parentId = parent, slug = "hcat-hija", isActive = true }).Json(201)).GetProperty("id").GetInt32();
+        Assert.Equal(400, await Code(admin.Post("/service-categories", new { parentId = 999999, slug = "x", isActive = true })));
+        var client = api.CreateClient();
+
+        var listed = Find(await client.GetAsync("/service-categories?locale=es").Json(), parent);
+        Assert.Equal("Hojas", listed.GetProperty("name").GetString());
+        Assert.Equal("Leaves", Find(await client.GetAsync("/categories?locale=en").Json(), parent).GetProperty("name").GetString());
+        Assert.Equal(new[] { child }, Ids(await client.GetAsync($"/categories?parentId={parent}").Json()));
+        Assert.Equal("es", (await client.GetAsync($"/service-categories/{parent}?locale=es").Json()).GetProperty("locale").GetString());
+        Assert.Equal("hcat", (await client.GetAsync($"/categories/{parent}").Json()).GetProperty("slug").GetString());
+        await client.GetAsync("/categories/999999").Json(404);
+
+        Assert.Equal(400, await Code(admin.Put($"/service-categories/{child}", new { parentId = child, slug = "y", isActive = true })));
+        await admin.Put("/service-categories/999999", new { slug = "y", isActive = true }).Json(404);
+        var updated = await admin.Put($"/service-categories/{child}", new { slug = "hcat-suelta", icon = "leaf", isActive = true }).Json();
+        Assert.Equal(JsonValueKind.Null, updated.GetProperty("parentId").ValueKind);
+        Assert.Equal("leaf", updated.GetProperty("icon").GetString());
+
+        await admin.DeleteAsync($"/service-categories/{child}").Json(204);
+        Assert.DoesNotContain(child, Ids(await client.GetAsync("/categories").Json()));
+        Assert.False(Find(await client.GetAsync("/categories?activeOnly=false").Json(), child).GetProperty("isActive").GetBoolean());
+        await api.As(await api.Customer("nocat@geo.test")).Post("/service-categories", new { slug = "z" }).Json(403);
+    }
+
+    [Fact]
+    public async Task Category_i18n_is_read_written_and_deleted_per_locale()
+    {
+        var admin = api.As(await api.Admin("cati18n@geo.test"));
+        var id = await Category(admin, "hi18n", "Hierbas");
+
+        await admin.Put($"/service-categories/{id}/i18n/pt", new { name = "Ervas", description = "d" }).Json();
+        await admin.Put($"/service-categories/{id}/i18n/es", new { name = "Hierbas finas" }).Json();
+        var items = await api.CreateClient().GetAsync($"/service-categories/{id}/i18n").Json();
+        Assert.Equal(new[] { "en", "es", "pt" }, items.EnumerateArray().Select(i => i.GetProperty("locale").GetString()).ToArray());
+        Assert.Equal("Hierbas finas", items[1].GetProperty("name").GetString());
+
+        await admin.DeleteAsync($"/service-categories/{id}/i18n/pt").Json(204);
+        await admin.DeleteAsync($"/service-categories/{id}/i18n/pt").Json(404);
+        Assert.Equal(2, (await api.CreateClient().GetAsync($"/service-categories/{id}/i18n").Json()).GetArrayLength());
+        await admin.Put("/service-categories/999999/i18n/es", new { name = "x" }).Json(404);
+        await admin.GetAsync("/service-categories/999999/i18n").Json(404);
+    }
+
+    [Fact]
+    public async Task Background_images_go_to_s3_and_other_files_are_refused()
+    {
+        var admin = api.As(await api.Admin("imagenes@geo.test"));
+        var category = await Category(admin, "himg", "Imágenes");
+        var service = await Service(admin, category, "himg-servicio", "Imagen");
+
+        foreach (var (url, folder) in new[] { ($"/service-categories/{category}", "catalog/categories"), ($"/services/{service}", "catalog/services") })
+        {
+            var dto = await admin.PostAsync($"{url}/background-image/upload", Upload("image/png")).Json();
+            var read = dto.GetProperty("backgroundImageUrl").GetString()!;
+            Assert.Contains(folder, read);
+            using var s3 = new HttpClient();
+            var stored = await s3.GetAsync(read.Replace("https://", "http://"));
+            Assert.Equal(Png, await stored.Content.ReadAsByteArrayAsync());
+
+            await admin.PostAsync($"{url}/background-image/upload", Upload("text/plain")).Json(400);
+        }
+        await admin.PostAsync("/services/999999/background-image/upload", Upload("image/png")).Json(404);
+        await admin.PostAsync("/service-categories/999999/background-image/upload", Upload("image/png")).Json(404);
+        Assert.Contains("catalog/categories",
+            api.Db(db => db.ServiceCategories.Single(c => c.Id == category).BackgroundImageUrl));
+    }
+
+    [Fact]
+    public async Task Services_are_listed_filtered_featured_and_read_with_professionals()
+    {
+        var offer = await MakeOffer("HA", "servicios@geo.test");
+        var client = api.CreateClient();
+        var off = (await offer.Admin.Post("/services", new { categoryId = offer.CategoryId, slug = "ha-off", defaultDurationMin = 10, isActive = false }).Json(201)).GetProperty("id").GetInt32();
+
+        var listed = await client.GetAsync($"/services?categoryId={offer.CategoryId}&locale=en").Json();
+        Assert.Equal(new[] { offer.ServiceId }, Ids(listed));
+        Assert.Equal("Hydration", listed[0].GetProperty("name").GetString());
+        Assert.Equal(new[] { offer.ServiceId, off }, Ids(await client.GetAsync($"/services?categoryId={offer.CategoryId}&activeOnly=false").Json()));
+
+        var featured = Ids(await client.GetAsync("/services/featured?limit=2").Json());
+        Assert.Equal(2, featured.Length);
+        Assert.True(featured[0] < featured[1]);
+        Assert.DoesNotContain(off, Ids(await client.GetAsync("/services/featured?limit=50").Json()));
+
+        var detail = await client.GetAsync($"/services/{offer.ServiceId}?locale=es").Json();
+        Assert.Equal("Hidratación", detail.GetProperty("name").GetString());
+        var pro = Assert.Single(detail.GetProperty("professionals").EnumerateArray());
+        Assert.Equal(offer.ProfessionalId, pro.GetProperty("professionalId").GetGuid());
+        Assert.Equal(40m, pro.GetProperty("priceAmount").GetDecimal());
+        Assert.Equal("HAD", pro.GetProperty("currencyCode").GetString());
+        Assert.Equal(JsonValueKind.Null, (await client.GetAsync($"/services/{offer.ServiceId}?includeProfessionals=false").Json()).GetProperty("professionals").ValueKind);
+        await client.GetAsync("/services/999999").Json(404);
+    }
+
+    [Fact]
+    public async Task Services_are_created_updated_deleted_and_translated_by_admins()
+    {
+        var admin = api.As(await api.Admin("adminserv@geo.test"));
+        var category = await Category(admin, "hserv", "Higiene");
+        var id = await Service(admin, category, "hserv-uno", "Higiene facial");
+
+        Assert.Equal(400, await Code(admin.Put($"/services/{id}", new { categoryId = category, slug = "hserv-1", defaultDurationMin = 30, isActive = true, name = "Sin locale" })));
+        var updated = await admin.Put($"/services/{id}", new { categoryId = category, slug = "hserv-1", defaultDurationMin = 30, isActive = true, locale = "pt", name = "Higiene" }).Json();
+        Assert.Equal(30, updated.GetProperty("defaultDurationMin").GetInt32());
+        await admin.Put("/services/999999", new { categoryId = category, slug = "x" }).Json(404);
+
+        await admin.Put($"/services/{id}/i18n/fr", new { name = "Hygiène", specifications = "spec" }).Json();
+        await admin.Put($"/services/{id}/i18n/es", new { name = "Higiene total" }).Json();
+        var items = await api.CreateClient().GetAsync($"/services/{id}/i18n").Json();
+        Assert.Equal(new[] { "en", "es", "fr", "pt" }, items.EnumerateArray().Select(i => i.GetProperty("locale").GetString()).ToArray());
+        Assert.Equal("Higiene total", items[1].GetProperty("name").GetString());
+        Assert.Equal(JsonValueKind.Null, items[1].GetProperty("description").ValueKind);
+        await admin.DeleteAsync($"/services/{id}/i18n/fr").Json(204);
+        await admin.DeleteAsync($"/services/{id}/i18n/fr").Json(404);
+        await admin.GetAsync("/services/999999/i18n").Json(404);
+        await admin.Put("/services/999999/i18n/es", new { name = "x" }).Json(404);
+
+        await admin.DeleteAsync($"/services/{id}").Json(204);
+        await admin.DeleteAsync("/services/999999").Json(404);
+        Assert.Empty(Ids(await api.CreateClient().GetAsync($"/services?categoryId={category}").Json()));
+        await api.As(await api.Customer("noserv@geo.test")).Post("/services", new { categoryId = category, slug = "z" }).Json(403);
+    }
+
+    [Fact]
+    public async Task Category_services_list_their_professionals_filtered_by_price_and_duration()
+    {
+        var offer = await MakeOffer("HB", "catserv@geo.test");
+        var client = api.CreateClient();
+        var url = $"/categories/{offer.CategoryId}/services";
+
+        var service = Assert.Single((await client.GetAsync($"{url}?locale=es").Json()).EnumerateArray());
+        Assert.Equal("Hidratación", service.GetProperty("name").GetString());
+        Assert.Equal(offer.ProfessionalId, service.GetProperty("professionals")[0].GetProperty("professionalId").GetGuid());
+        Assert.Equal(1, Professionals(await client.GetAsync($"{url}?minPrice=40&maxPrice=40&durationMin=50&durationMax=50&professionalId={offer.ProfessionalId}").Json()));
+        Assert.Equal(0, Professionals(await client.GetAsync($"{url}?minPrice=41").Json()));
+        Assert.Equal(0, Professionals(await client.GetAsync($"{url}?maxPrice=39").Json()));
+        Assert.Equal(0, Professionals(await client.GetAsync($"{url}?durationMin=51").Json()));
+        Assert.Equal(0, Professionals(await client.GetAsync($"{url}?durationMax=49").Json()));
+        Assert.Equal(0, Professionals(await client.GetAsync($"{url}?professionalId={Guid.NewGuid()}").Json()));
+        Assert.Equal(JsonValueKind.Null, (await client.GetAsync($"{url}?includeProfessionals=false").Json())[0].GetProperty("professionals").ValueKind);
+        await client.GetAsync("/categories/999999/services").Json(404);
+    }
+
+    [Fact]
+    public async Task Professionals_catalog_filters_pages_and_adds_services_and_schedule()
+    {
+        var offer = await MakeOffer("HC", "catalogo@geo.test");
+        var (otherToken, otherId) = await api.Professional("catalogo2@geo.test", offer.Place);
+        var other = await OfferService(api.As(otherToken), otherId, offer.ServiceId);
+        var second = await Service(offer.Admin, offer.CategoryId, "hc-segundo", "Segundo");
+        await OfferService(other, otherId, second);
+        var client = api.CreateClient();
+        var city = $"/professionals?cityId={offer.Place.CityId}";
+
+        var all = await client.GetAsync($"{city}&includeServices=true&includeSchedule=true&locale=es").Json();
+        Assert.Equal(2, all.GetProperty("totalCount").GetInt32());
+        var item = all.GetProperty("items").EnumerateArray().Single(i => i.GetProperty("id").GetGuid() == offer.ProfessionalId);
+        var service = Assert.Single(item.GetProperty("services").EnumerateArray());
+        Assert.Equal("Hidratación", service.GetProperty("name").GetString());
+        Assert.Equal(40m, service.GetProperty("priceAmount").GetDecimal());
+        var day = Assert.Single(item.GetProperty("schedule").EnumerateArray());
+        Assert.Equal("09:00", day.GetProperty("openTime").GetString());
+        Assert.Equal(offer.CategoryId, item.GetProperty("categories")[0].GetProperty("id").GetInt32());
+
+        var page = await client.GetAsync($"{city}&page=2&pageSize=1").Json();
+        Assert.Equal(2, page.GetProperty("totalPages").GetInt32());
+        Assert.Single(page.GetProperty("items").EnumerateArray());
+        Assert.Equal(JsonValueKind.Null, page.GetProperty("items")[0].GetProperty("services").ValueKind);
+
+        Assert.Equal(new[] { otherId }, ProIds(await client.GetAsync($"{city}&serviceId={second}").Json()));
+        Assert.Equal(2, (await client.GetAsync($"/categories/{offer.CategoryId}/professionals?cityId={offer.Place.CityId}").Json()).GetProperty("totalCount").GetInt32());
+        Assert.Equal(2, (await client.GetAsync($"{city}&categoryId={offer.CategoryId}&q=luz").Json()).GetProperty("totalCount").GetInt32());
+        Assert.Empty(ProIds(await client.GetAsync($"{city}&q=nadie").Json()));
+        Assert.Empty(ProIds(await client.GetAsync($"/categories/999999/professionals?cityId={offer.Place.CityId}").Json()));
+    }
+
+    [Fact]
+    public async Task Search_finds_categories_services_and_published_professionals_in_a_locale()
+    {
+        var offer = await MakeOffer("HD", "busca@geo.test");
+        var (_, hidden) = await api.Professional("busca2@geo.test", offer.Place);
+        api.Db(db =>
+        {
+            foreach (var u in db.Users.Where(u => u.Id == offer.ProfessionalId || u.Id == hidden)) u.FullName = "Hermenegilda Paz";
+            return db.SaveChanges();
+        });
+        var client = api.CreateClient();
+
+        var es = await client.GetAsync("/search?q=hidrat&locale=es").Json();
+        Assert.Contains(offer.CategoryId, Ids(es.GetProperty("categories")));
+        Assert.Contains(offer.ServiceId, Ids(es.GetProperty("services")));
+        var en = await client.GetAsync("/search?q=hidrat&locale=en").Json();
+        Assert.DoesNotContain(offer.CategoryId, Ids(en.GetProperty("categories")));
+        Assert.DoesNotContain(offer.ServiceId, Ids(en.GetProperty("services")));
+
+        var people = await client.GetAsync("/search?q=hermenegilda").Json();
+        var found = Assert.Single(people.GetProperty("professionals").EnumerateArray());
+        Assert.Equal(offer.ProfessionalId, found.GetProperty("id").GetGuid());
+        Assert.Equal("Ciudad HD", found.GetProperty("cityName").GetString());
+        await client.GetAsync("/search?q=").Json(400);
+    }
+
+    private async Task<Offer> MakeOffer(string iso2, string email)
+    {
+        var token = await api.Admin(email);
+        var admin = api.As(token);
+        var place = await api.Place(token, iso2);
+        var category = await Category(admin, iso2.ToLower() + "-cat", "Hidratación " + iso2);
+        var service = await Service(admin, category, iso2.ToLower() + "-srv", "Hidratación");
+        var (proToken, proId) = await api.Professional("pro-" + email, place);
+        var pro = await OfferService(api.As(proToken), proId, service);
+        await pro.Post($"/professionals/{proId}/schedules", new { dayOfWeek = 1, startTime = "09:00:00", endTime = "18:00:00", isActive = true }).Json(201);
+        await pro.PostAsync($"/professionals/{proId}/publish", null).Json();
+        return new Offer(admin, place, category, service, proId, pro);
+    }
+
+    private static async Task<HttpClient> OfferService(HttpClient pro, Guid proId, int serviceId)
+    {
+        await pro.Post($"/professionals/{proId}/services",
+            new { services = new[] { new { serviceId, durationMin = 50, priceAmount = 40m, isHomeService = true } } }).Json(201);
+        return pro;
+    }
+
+    private static async Task<int> Category(HttpClient admin, string slug, string name)
+        => (await admin.Post("/service-categories", new
+        {
+            slug, isActive = true,
+            i18n = new[] { new { locale = "es", name, description = "Cuidado" }, new { locale = "en", name = "Leaves", description = "Care" } }
+        }).Json(201)).GetProperty("id").GetInt32();
+
+    private static async Task<int> Service(HttpClient admin, int categoryId, string slug, string name)
+        => (await admin.Post("/services", new
+        {
+            categoryId, slug, defaultDurationMin = 45, isActive = true,
+            i18n = new[] { new { locale = "es", name, description = "Piel" }, new { locale = "en", name = "Hydration", description = "Skin" } }
+        }).Json(201)).GetProperty("id").GetInt32();
+
+    private static readonly byte[] Png = [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A];
+
+    private static MultipartFormDataContent Upload(string type)
+    {
+        var file = new ByteArrayContent(Png);
+        file.Headers.ContentType = new MediaTypeHeaderValue(type);
+        return new MultipartFormDataContent { { file, "BackgroundImageFile", "fondo.png" } };
+    }
+
+    private static async Task<int> Code(Task<HttpResponseMessage> pending) => (int)(await pending).StatusCode;
+    private static JsonElement Find(JsonElement list, int id) => list.EnumerateArray().Single(e => e.GetProperty("id").GetInt32() == id);
+    private static int[] Ids(JsonElement list) => list.EnumerateArray().Select(e => e.GetProperty("id").GetInt32()).ToArray();
+    private static Guid[] ProIds(JsonElement page) => page.GetProperty("items").EnumerateArray().Select(e => e.GetProperty("id").GetGuid()).ToArray();
+    private static int Professionals(JsonElement services) => services[0].GetProperty("professionals").GetArrayLength();
+}
