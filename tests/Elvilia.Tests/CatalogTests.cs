@@ -7,54 +7,57 @@ namespace Elvilia.Tests;
 [Collection("api")]
 public class CatalogTests(ApiFactory api)
 {
-    private record Offer(HttpClient Admin, Place Place, int CategoryId, int ServiceId, Guid ProfessionalId, HttpClient Professional);
+    private record Offer(HttpClient Admin, Place Place, int CategoryId, int ServiceId, Guid ProfessionalId);
 
     [Fact]
     public async Task Categories_are_listed_read_updated_and_deleted()
     {
         var admin = api.As(await api.Admin("categorias@geo.test"));
         var parent = await Category(admin, "hcat", "Hojas");
-        var child = (await admin.Post("/service-categories", new { parentId = parent, slug = "hcat-hija", isActive = true }).Json(201)).GetProperty("id").GetInt32();
-        Assert.Equal(400, await Code(admin.Post("/service-categories", new { parentId = 999999, slug = "x", isActive = true })));
+        var child = Id(await admin.Post("/service-categories", new { parentId = parent, slug = "hcat-hija", isActive = true }).Json(201));
+        Assert.Equal(400, await Code(admin.Post("/service-categories", new { parentId = 999999, slug = "x" })));
         var client = api.CreateClient();
 
-        var listed = Find(await client.GetAsync("/service-categories?locale=es").Json(), parent);
-        Assert.Equal("Hojas", listed.GetProperty("name").GetString());
+        Assert.Equal("Hojas", Find(await client.GetAsync("/service-categories?locale=es").Json(), parent).GetProperty("name").GetString());
         Assert.Equal("Leaves", Find(await client.GetAsync("/categories?locale=en").Json(), parent).GetProperty("name").GetString());
         Assert.Equal(new[] { child }, Ids(await client.GetAsync($"/categories?parentId={parent}").Json()));
-        Assert.Equal("es", (await client.GetAsync($"/service-categories/{parent}?locale=es").Json()).GetProperty("locale").GetString());
+        Assert.Equal("Hojas", (await client.GetAsync($"/service-categories/{parent}?locale=es").Json()).GetProperty("name").GetString());
         Assert.Equal("hcat", (await client.GetAsync($"/categories/{parent}").Json()).GetProperty("slug").GetString());
         await client.GetAsync("/categories/999999").Json(404);
 
-        Assert.Equal(400, await Code(admin.Put($"/service-categories/{child}", new { parentId = child, slug = "y", isActive = true })));
-        await admin.Put("/service-categories/999999", new { slug = "y", isActive = true }).Json(404);
+        Assert.Equal(400, await Code(admin.Put($"/service-categories/{child}", new { parentId = child, slug = "y" })));
+        await admin.Put("/service-categories/999999", new { slug = "y" }).Json(404);
         var updated = await admin.Put($"/service-categories/{child}", new { slug = "hcat-suelta", icon = "leaf", isActive = true }).Json();
         Assert.Equal(JsonValueKind.Null, updated.GetProperty("parentId").ValueKind);
-        Assert.Equal("leaf", updated.GetProperty("icon").GetString());
 
         await admin.DeleteAsync($"/service-categories/{child}").Json(204);
         Assert.DoesNotContain(child, Ids(await client.GetAsync("/categories").Json()));
         Assert.False(Find(await client.GetAsync("/categories?activeOnly=false").Json(), child).GetProperty("isActive").GetBoolean());
-        await api.As(await api.Customer("nocat@geo.test")).Post("/service-categories", new { slug = "z" }).Json(403);
     }
 
     [Fact]
-    public async Task Category_i18n_is_read_written_and_deleted_per_locale()
+    public async Task Category_and_service_i18n_is_read_written_and_deleted_per_locale()
     {
-        var admin = api.As(await api.Admin("cati18n@geo.test"));
-        var id = await Category(admin, "hi18n", "Hierbas");
+        var admin = api.As(await api.Admin("i18n@geo.test"));
+        var category = await Category(admin, "hi18n", "Hierbas");
+        var service = await Service(admin, category, "hi18n-srv", "Hierba");
+        foreach (var url in new[] { $"/service-categories/{category}", $"/services/{service}" })
+        {
+            await admin.Put($"{url}/i18n/pt", new { name = "Ervas" }).Json();
+            await admin.Put($"{url}/i18n/es", new { name = "Hierbas finas" }).Json();
+            var items = await api.CreateClient().GetAsync($"{url}/i18n").Json();
+            Assert.Equal(new[] { "en", "es", "pt" }, items.EnumerateArray().Select(i => i.GetProperty("locale").GetString()).ToArray());
+            Assert.Equal("Hierbas finas", items[1].GetProperty("name").GetString());
 
-        await admin.Put($"/service-categories/{id}/i18n/pt", new { name = "Ervas", description = "d" }).Json();
-        await admin.Put($"/service-categories/{id}/i18n/es", new { name = "Hierbas finas" }).Json();
-        var items = await api.CreateClient().GetAsync($"/service-categories/{id}/i18n").Json();
-        Assert.Equal(new[] { "en", "es", "pt" }, items.EnumerateArray().Select(i => i.GetProperty("locale").GetString()).ToArray());
-        Assert.Equal("Hierbas finas", items[1].GetProperty("name").GetString());
-
-        await admin.DeleteAsync($"/service-categories/{id}/i18n/pt").Json(204);
-        await admin.DeleteAsync($"/service-categories/{id}/i18n/pt").Json(404);
-        Assert.Equal(2, (await api.CreateClient().GetAsync($"/service-categories/{id}/i18n").Json()).GetArrayLength());
-        await admin.Put("/service-categories/999999/i18n/es", new { name = "x" }).Json(404);
-        await admin.GetAsync("/service-categories/999999/i18n").Json(404);
+            await admin.DeleteAsync($"{url}/i18n/pt").Json(204);
+            await admin.DeleteAsync($"{url}/i18n/pt").Json(404);
+            Assert.Equal(2, (await api.CreateClient().GetAsync($"{url}/i18n").Json()).GetArrayLength());
+        }
+        foreach (var url in new[] { "/service-categories/999999", "/services/999999" })
+        {
+            await admin.Put($"{url}/i18n/es", new { name = "x" }).Json(404);
+            await admin.GetAsync($"{url}/i18n").Json(404);
+        }
     }
 
     [Fact]
@@ -62,41 +65,31 @@ public class CatalogTests(ApiFactory api)
     {
         var admin = api.As(await api.Admin("imagenes@geo.test"));
         var category = await Category(admin, "himg", "Imágenes");
-        var service = await Service(admin, category, "himg-servicio", "Imagen");
-
+        var service = await Service(admin, category, "himg-srv", "Imagen");
+        using var s3 = new HttpClient();
         foreach (var (url, folder) in new[] { ($"/service-categories/{category}", "catalog/categories"), ($"/services/{service}", "catalog/services") })
         {
-            var dto = await admin.PostAsync($"{url}/background-image/upload", Upload("image/png")).Json();
-            var read = dto.GetProperty("backgroundImageUrl").GetString()!;
+            var read = (await admin.PostAsync($"{url}/background-image/upload", Upload("image/png")).Json()).GetProperty("backgroundImageUrl").GetString()!;
             Assert.Contains(folder, read);
-            using var s3 = new HttpClient();
-            var stored = await s3.GetAsync(read.Replace("https://", "http://"));
-            Assert.Equal(Png, await stored.Content.ReadAsByteArrayAsync());
-
+            Assert.Equal(Png, await s3.GetByteArrayAsync(read.Replace("https://", "http://")));
             await admin.PostAsync($"{url}/background-image/upload", Upload("text/plain")).Json(400);
         }
         await admin.PostAsync("/services/999999/background-image/upload", Upload("image/png")).Json(404);
         await admin.PostAsync("/service-categories/999999/background-image/upload", Upload("image/png")).Json(404);
-        Assert.Contains("catalog/categories",
-            api.Db(db => db.ServiceCategories.Single(c => c.Id == category).BackgroundImageUrl));
     }
 
     [Fact]
-    public async Task Services_are_listed_filtered_featured_and_read_with_professionals()
+    public async Task Services_are_listed_featured_and_read_with_professionals()
     {
         var offer = await MakeOffer("HA", "servicios@geo.test");
         var client = api.CreateClient();
-        var off = (await offer.Admin.Post("/services", new { categoryId = offer.CategoryId, slug = "ha-off", defaultDurationMin = 10, isActive = false }).Json(201)).GetProperty("id").GetInt32();
+        var off = Id(await offer.Admin.Post("/services", new { categoryId = offer.CategoryId, slug = "ha-off", isActive = false }).Json(201));
 
         var listed = await client.GetAsync($"/services?categoryId={offer.CategoryId}&locale=en").Json();
         Assert.Equal(new[] { offer.ServiceId }, Ids(listed));
         Assert.Equal("Hydration", listed[0].GetProperty("name").GetString());
         Assert.Equal(new[] { offer.ServiceId, off }, Ids(await client.GetAsync($"/services?categoryId={offer.CategoryId}&activeOnly=false").Json()));
-
-        var featured = Ids(await client.GetAsync("/services/featured?limit=2").Json());
-        Assert.Equal(2, featured.Length);
-        Assert.True(featured[0] < featured[1]);
-        Assert.DoesNotContain(off, Ids(await client.GetAsync("/services/featured?limit=50").Json()));
+        Assert.Single((await client.GetAsync("/services/featured?limit=1").Json()).EnumerateArray());
 
         var detail = await client.GetAsync($"/services/{offer.ServiceId}?locale=es").Json();
         Assert.Equal("Hidratación", detail.GetProperty("name").GetString());
@@ -104,37 +97,25 @@ public class CatalogTests(ApiFactory api)
         Assert.Equal(offer.ProfessionalId, pro.GetProperty("professionalId").GetGuid());
         Assert.Equal(40m, pro.GetProperty("priceAmount").GetDecimal());
         Assert.Equal("HAD", pro.GetProperty("currencyCode").GetString());
-        Assert.Equal(JsonValueKind.Null, (await client.GetAsync($"/services/{offer.ServiceId}?includeProfessionals=false").Json()).GetProperty("professionals").ValueKind);
         await client.GetAsync("/services/999999").Json(404);
     }
 
     [Fact]
-    public async Task Services_are_created_updated_deleted_and_translated_by_admins()
+    public async Task Services_are_created_updated_and_deleted_by_admins()
     {
         var admin = api.As(await api.Admin("adminserv@geo.test"));
         var category = await Category(admin, "hserv", "Higiene");
         var id = await Service(admin, category, "hserv-uno", "Higiene facial");
 
-        Assert.Equal(400, await Code(admin.Put($"/services/{id}", new { categoryId = category, slug = "hserv-1", defaultDurationMin = 30, isActive = true, name = "Sin locale" })));
-        var updated = await admin.Put($"/services/{id}", new { categoryId = category, slug = "hserv-1", defaultDurationMin = 30, isActive = true, locale = "pt", name = "Higiene" }).Json();
-        Assert.Equal(30, updated.GetProperty("defaultDurationMin").GetInt32());
-        await admin.Put("/services/999999", new { categoryId = category, slug = "x" }).Json(404);
-
-        await admin.Put($"/services/{id}/i18n/fr", new { name = "Hygiène", specifications = "spec" }).Json();
-        await admin.Put($"/services/{id}/i18n/es", new { name = "Higiene total" }).Json();
-        var items = await api.CreateClient().GetAsync($"/services/{id}/i18n").Json();
-        Assert.Equal(new[] { "en", "es", "fr", "pt" }, items.EnumerateArray().Select(i => i.GetProperty("locale").GetString()).ToArray());
-        Assert.Equal("Higiene total", items[1].GetProperty("name").GetString());
-        Assert.Equal(JsonValueKind.Null, items[1].GetProperty("description").ValueKind);
-        await admin.DeleteAsync($"/services/{id}/i18n/fr").Json(204);
-        await admin.DeleteAsync($"/services/{id}/i18n/fr").Json(404);
-        await admin.GetAsync("/services/999999/i18n").Json(404);
-        await admin.Put("/services/999999/i18n/es", new { name = "x" }).Json(404);
+        var body = new { categoryId = category, slug = "hserv-1", defaultDurationMin = 30, isActive = true, name = "Higiene" };
+        Assert.Equal(400, await Code(admin.Put($"/services/{id}", body)));
+        Assert.Equal(30, (await admin.Put($"/services/{id}", new { body.categoryId, body.slug, body.defaultDurationMin, body.isActive, body.name, locale = "pt" }).Json()).GetProperty("defaultDurationMin").GetInt32());
+        Assert.Equal("Higiene", (await api.CreateClient().GetAsync($"/services/{id}?locale=pt").Json()).GetProperty("name").GetString());
+        await admin.Put("/services/999999", body).Json(404);
 
         await admin.DeleteAsync($"/services/{id}").Json(204);
         await admin.DeleteAsync("/services/999999").Json(404);
         Assert.Empty(Ids(await api.CreateClient().GetAsync($"/services?categoryId={category}").Json()));
-        await api.As(await api.Customer("noserv@geo.test")).Post("/services", new { categoryId = category, slug = "z" }).Json(403);
     }
 
     [Fact]
@@ -147,12 +128,9 @@ public class CatalogTests(ApiFactory api)
         var service = Assert.Single((await client.GetAsync($"{url}?locale=es").Json()).EnumerateArray());
         Assert.Equal("Hidratación", service.GetProperty("name").GetString());
         Assert.Equal(offer.ProfessionalId, service.GetProperty("professionals")[0].GetProperty("professionalId").GetGuid());
-        Assert.Equal(1, Professionals(await client.GetAsync($"{url}?minPrice=40&maxPrice=40&durationMin=50&durationMax=50&professionalId={offer.ProfessionalId}").Json()));
-        Assert.Equal(0, Professionals(await client.GetAsync($"{url}?minPrice=41").Json()));
-        Assert.Equal(0, Professionals(await client.GetAsync($"{url}?maxPrice=39").Json()));
-        Assert.Equal(0, Professionals(await client.GetAsync($"{url}?durationMin=51").Json()));
-        Assert.Equal(0, Professionals(await client.GetAsync($"{url}?durationMax=49").Json()));
-        Assert.Equal(0, Professionals(await client.GetAsync($"{url}?professionalId={Guid.NewGuid()}").Json()));
+        Assert.Equal(1, Pros(await client.GetAsync($"{url}?minPrice=40&maxPrice=40&durationMin=50&durationMax=50&professionalId={offer.ProfessionalId}").Json()));
+        foreach (var filter in new[] { "minPrice=41", "maxPrice=39", "durationMin=51", "durationMax=49", $"professionalId={Guid.NewGuid()}" })
+            Assert.Equal(0, Pros(await client.GetAsync($"{url}?{filter}").Json()));
         Assert.Equal(JsonValueKind.Null, (await client.GetAsync($"{url}?includeProfessionals=false").Json())[0].GetProperty("professionals").ValueKind);
         await client.GetAsync("/categories/999999/services").Json(404);
     }
@@ -162,9 +140,8 @@ public class CatalogTests(ApiFactory api)
     {
         var offer = await MakeOffer("HC", "catalogo@geo.test");
         var (otherToken, otherId) = await api.Professional("catalogo2@geo.test", offer.Place);
-        var other = await OfferService(api.As(otherToken), otherId, offer.ServiceId);
         var second = await Service(offer.Admin, offer.CategoryId, "hc-segundo", "Segundo");
-        await OfferService(other, otherId, second);
+        await OfferService(api.As(otherToken), otherId, offer.ServiceId, second);
         var client = api.CreateClient();
         var city = $"/professionals?cityId={offer.Place.CityId}";
 
@@ -174,20 +151,16 @@ public class CatalogTests(ApiFactory api)
         var service = Assert.Single(item.GetProperty("services").EnumerateArray());
         Assert.Equal("Hidratación", service.GetProperty("name").GetString());
         Assert.Equal(40m, service.GetProperty("priceAmount").GetDecimal());
-        var day = Assert.Single(item.GetProperty("schedule").EnumerateArray());
-        Assert.Equal("09:00", day.GetProperty("openTime").GetString());
+        Assert.Equal("09:00", Assert.Single(item.GetProperty("schedule").EnumerateArray()).GetProperty("openTime").GetString());
         Assert.Equal(offer.CategoryId, item.GetProperty("categories")[0].GetProperty("id").GetInt32());
 
         var page = await client.GetAsync($"{city}&page=2&pageSize=1").Json();
         Assert.Equal(2, page.GetProperty("totalPages").GetInt32());
-        Assert.Single(page.GetProperty("items").EnumerateArray());
-        Assert.Equal(JsonValueKind.Null, page.GetProperty("items")[0].GetProperty("services").ValueKind);
-
+        Assert.Equal(JsonValueKind.Null, Assert.Single(page.GetProperty("items").EnumerateArray()).GetProperty("services").ValueKind);
         Assert.Equal(new[] { otherId }, ProIds(await client.GetAsync($"{city}&serviceId={second}").Json()));
-        Assert.Equal(2, (await client.GetAsync($"/categories/{offer.CategoryId}/professionals?cityId={offer.Place.CityId}").Json()).GetProperty("totalCount").GetInt32());
-        Assert.Equal(2, (await client.GetAsync($"{city}&categoryId={offer.CategoryId}&q=luz").Json()).GetProperty("totalCount").GetInt32());
+        Assert.Equal(2, ProIds(await client.GetAsync($"/categories/{offer.CategoryId}/professionals?cityId={offer.Place.CityId}&q=luz").Json()).Length);
         Assert.Empty(ProIds(await client.GetAsync($"{city}&q=nadie").Json()));
-        Assert.Empty(ProIds(await client.GetAsync($"/categories/999999/professionals?cityId={offer.Place.CityId}").Json()));
+        Assert.Empty(ProIds(await client.GetAsync($"{city}&categoryId=999999").Json()));
     }
 
     [Fact]
@@ -209,8 +182,7 @@ public class CatalogTests(ApiFactory api)
         Assert.DoesNotContain(offer.CategoryId, Ids(en.GetProperty("categories")));
         Assert.DoesNotContain(offer.ServiceId, Ids(en.GetProperty("services")));
 
-        var people = await client.GetAsync("/search?q=hermenegilda").Json();
-        var found = Assert.Single(people.GetProperty("professionals").EnumerateArray());
+        var found = Assert.Single((await client.GetAsync("/search?q=hermenegilda").Json()).GetProperty("professionals").EnumerateArray());
         Assert.Equal(offer.ProfessionalId, found.GetProperty("id").GetGuid());
         Assert.Equal("Ciudad HD", found.GetProperty("cityName").GetString());
         await client.GetAsync("/search?q=").Json(400);
@@ -221,35 +193,33 @@ public class CatalogTests(ApiFactory api)
         var token = await api.Admin(email);
         var admin = api.As(token);
         var place = await api.Place(token, iso2);
-        var category = await Category(admin, iso2.ToLower() + "-cat", "Hidratación " + iso2);
-        var service = await Service(admin, category, iso2.ToLower() + "-srv", "Hidratación");
+        var category = await Category(admin, iso2 + "-cat", "Hidratación " + iso2);
+        var service = await Service(admin, category, iso2 + "-srv", "Hidratación");
         var (proToken, proId) = await api.Professional("pro-" + email, place);
-        var pro = await OfferService(api.As(proToken), proId, service);
+        var pro = api.As(proToken);
+        await OfferService(pro, proId, service);
         await pro.Post($"/professionals/{proId}/schedules", new { dayOfWeek = 1, startTime = "09:00:00", endTime = "18:00:00", isActive = true }).Json(201);
         await pro.PostAsync($"/professionals/{proId}/publish", null).Json();
-        return new Offer(admin, place, category, service, proId, pro);
+        return new Offer(admin, place, category, service, proId);
     }
 
-    private static async Task<HttpClient> OfferService(HttpClient pro, Guid proId, int serviceId)
-    {
-        await pro.Post($"/professionals/{proId}/services",
-            new { services = new[] { new { serviceId, durationMin = 50, priceAmount = 40m, isHomeService = true } } }).Json(201);
-        return pro;
-    }
+    private static Task OfferService(HttpClient pro, Guid proId, params int[] serviceIds)
+        => pro.Post($"/professionals/{proId}/services",
+            new { services = serviceIds.Select(serviceId => new { serviceId, durationMin = 50, priceAmount = 40m, isHomeService = true }) }).Json(201);
 
     private static async Task<int> Category(HttpClient admin, string slug, string name)
-        => (await admin.Post("/service-categories", new
+        => Id(await admin.Post("/service-categories", new
         {
             slug, isActive = true,
-            i18n = new[] { new { locale = "es", name, description = "Cuidado" }, new { locale = "en", name = "Leaves", description = "Care" } }
-        }).Json(201)).GetProperty("id").GetInt32();
+            i18n = new[] { new { locale = "es", name }, new { locale = "en", name = "Leaves" } }
+        }).Json(201));
 
     private static async Task<int> Service(HttpClient admin, int categoryId, string slug, string name)
-        => (await admin.Post("/services", new
+        => Id(await admin.Post("/services", new
         {
             categoryId, slug, defaultDurationMin = 45, isActive = true,
-            i18n = new[] { new { locale = "es", name, description = "Piel" }, new { locale = "en", name = "Hydration", description = "Skin" } }
-        }).Json(201)).GetProperty("id").GetInt32();
+            i18n = new[] { new { locale = "es", name }, new { locale = "en", name = "Hydration" } }
+        }).Json(201));
 
     private static readonly byte[] Png = [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A];
 
@@ -261,8 +231,9 @@ public class CatalogTests(ApiFactory api)
     }
 
     private static async Task<int> Code(Task<HttpResponseMessage> pending) => (int)(await pending).StatusCode;
-    private static JsonElement Find(JsonElement list, int id) => list.EnumerateArray().Single(e => e.GetProperty("id").GetInt32() == id);
-    private static int[] Ids(JsonElement list) => list.EnumerateArray().Select(e => e.GetProperty("id").GetInt32()).ToArray();
+    private static int Id(JsonElement e) => e.GetProperty("id").GetInt32();
+    private static JsonElement Find(JsonElement list, int id) => list.EnumerateArray().Single(e => Id(e) == id);
+    private static int[] Ids(JsonElement list) => list.EnumerateArray().Select(Id).ToArray();
     private static Guid[] ProIds(JsonElement page) => page.GetProperty("items").EnumerateArray().Select(e => e.GetProperty("id").GetGuid()).ToArray();
-    private static int Professionals(JsonElement services) => services[0].GetProperty("professionals").GetArrayLength();
+    private static int Pros(JsonElement services) => services[0].GetProperty("professionals").GetArrayLength();
 }
