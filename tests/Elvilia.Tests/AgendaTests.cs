@@ -33,10 +33,10 @@ public class AgendaTests(ApiFactory api)
             durationMin = 60, priceAmount = 55, description = " Con lavado ", isHomeService = true, isInSalon = true, isActive = true
         }).Json();
         Assert.Equal("Con lavado", put.GetProperty("description").GetString());
-        var patched = await pro.PatchAsync($"/professionals/{id}/services/{cutId}", Body(new { priceAmount = 70 })).Json();
+        var patched = await pro.Patch($"/professionals/{id}/services/{cutId}", new { priceAmount = 70 }).Json();
         Assert.Equal(70m, patched.GetProperty("priceAmount").GetDecimal());
         Assert.Equal(60, patched.GetProperty("durationMin").GetInt32());
-        await pro.PatchAsync($"/professionals/{id}/services/{dyeId}/status", Body(new { isActive = false })).Json();
+        await pro.Patch($"/professionals/{id}/services/{dyeId}/status", new { isActive = false }).Json();
 
         var active = await pro.GetAsync($"/professionals/{id}/services?active=true&locale=en").Json();
         Assert.Equal("Haircut", Assert.Single(active.EnumerateArray()).GetProperty("serviceName").GetString());
@@ -69,7 +69,7 @@ public class AgendaTests(ApiFactory api)
         var mine = await pro.Post("/professionals/me/service-areas", new { zoneId = zone1, geoJson = "{}", isActive = true }).Json(201);
         var mineId = mine.GetProperty("id").GetInt64();
         await pro.Put($"/professionals/me/service-areas/{mineId}", new { zoneId = zone2, isActive = true }).Json(409);
-        await pro.PatchAsync($"/professionals/me/service-areas/{mineId}/status", Body(new { isActive = false })).Json();
+        await pro.Patch($"/professionals/me/service-areas/{mineId}/status", new { isActive = false }).Json();
         var activeOnes = await pro.GetAsync("/professionals/me/service-areas?active=true").Json();
         Assert.Equal(areaId, Assert.Single(activeOnes.EnumerateArray()).GetProperty("id").GetInt64());
 
@@ -102,7 +102,7 @@ public class AgendaTests(ApiFactory api)
         await pro.Put($"{url}/{tuesday}", new { dayOfWeek = 1, startTime = "09:00:00", endTime = "13:00:00", isActive = true }).Json(409);
         var updated = await pro.Put($"{url}/{tuesday}", new { dayOfWeek = 2, startTime = "10:00:00", endTime = "14:00:00", isActive = true }).Json();
         Assert.Equal("14:00:00", updated.GetProperty("endTime").GetString());
-        await pro.PatchAsync($"{url}/{first.GetProperty("id").GetInt64()}/status", Body(new { isActive = false })).Json();
+        await pro.Patch($"{url}/{first.GetProperty("id").GetInt64()}/status", new { isActive = false }).Json();
 
         var list = await pro.GetAsync(url).Json();
         Assert.Equal(["1 09:00:00 False", "1 15:00:00 True", "2 10:00:00 True"], list.EnumerateArray()
@@ -202,9 +202,6 @@ public class AgendaTests(ApiFactory api)
 
     private async Task<int> Zone(string admin, int cityId, string name)
         => (await api.As(admin).Post($"/admin/geo/cities/{cityId}/zones", new { name, isActive = true }).Json(201)).GetProperty("id").GetInt32();
-
-    private static StringContent Body(object body)
-        => new(JsonSerializer.Serialize(body), System.Text.Encoding.UTF8, "application/json");
 
     private static DateTime Utc(int day, int hour, int minute) => new(2026, 12, day, hour, minute, 0, DateTimeKind.Utc);
 

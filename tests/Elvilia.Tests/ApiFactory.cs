@@ -84,6 +84,20 @@ public static class Http
     public static Task<HttpResponseMessage> Put(this HttpClient client, string url, object body)
         => client.PutAsJsonAsync(url, body);
 
+    public static Task<HttpResponseMessage> Patch(this HttpClient client, string url, object body)
+        => client.PatchAsJsonAsync(url, body);
+
+    /// <summary>The bytes every uploaded test file holds (a PNG signature).</summary>
+    public static readonly byte[] Png = [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A];
+
+    /// <summary>A file part for a multipart form, with the given content type.</summary>
+    public static ByteArrayContent FileContent(string contentType)
+    {
+        var content = new ByteArrayContent(Png);
+        content.Headers.ContentType = new MediaTypeHeaderValue(contentType);
+        return content;
+    }
+
     public static HttpClient As(this ApiFactory factory, string? token)
     {
         var client = factory.CreateClient();

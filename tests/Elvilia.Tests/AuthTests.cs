@@ -1,4 +1,3 @@
-using System.Net.Http.Headers;
 using System.Text.RegularExpressions;
 using Microsoft.EntityFrameworkCore;
 using Xunit;
@@ -34,7 +33,7 @@ public class AuthTests(ApiFactory api)
             { new StringContent("foto@example.com"), "Email" },
             { new StringContent(Password), "Password" },
             { new StringContent("Ana Ruiz"), "FullName" },
-            { Image(), "ProfilePhotoFile", "yo.png" }
+            { Http.FileContent("image/png"), "ProfilePhotoFile", "yo.png" }
         };
         await api.CreateClient().PostAsync("/auth/register-customer/upload", form).Json();
 
@@ -60,7 +59,7 @@ public class AuthTests(ApiFactory api)
             { new StringContent(place.CurrencyId.ToString()), "DefaultCurrencyId" },
             { new StringContent("Luz"), "FirstName" },
             { new StringContent("Paz"), "LastName" },
-            { Image(), "ProfileImageFile", "yo.png" }
+            { Http.FileContent("image/png"), "ProfileImageFile", "yo.png" }
         };
         await api.CreateClient().PostAsync("/auth/register-professional/upload", form).Json();
         var url = api.Db(db => db.ProfessionalProfiles.Single(p => p.User.Email == "pro-foto@example.com").ProfileImageUrl);
@@ -147,11 +146,4 @@ public class AuthTests(ApiFactory api)
     private static string[] Roles(string token)
         => new System.IdentityModel.Tokens.Jwt.JwtSecurityTokenHandler().ReadJwtToken(token)
             .Claims.Where(c => c.Type == "role").Select(c => c.Value).ToArray();
-
-    private static ByteArrayContent Image()
-    {
-        var content = new ByteArrayContent([0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A]);
-        content.Headers.ContentType = new MediaTypeHeaderValue("image/png");
-        return content;
-    }
 }

@@ -53,7 +53,7 @@ public class CartTests(ApiFactory api)
         var itemId = cart.GetProperty("items")[0].GetProperty("id").GetInt64();
         await client.Put($"/cart/items/{itemId}", new { quantity = 0 }).Json(400);
 
-        await api.As(proA.Token).PatchAsJsonAsync($"/professionals/{proA.Id}/services/{psA}/status", new { isActive = false }).Json();
+        await api.As(proA.Token).Patch($"/professionals/{proA.Id}/services/{psA}/status", new { isActive = false }).Json();
         cart = await client.GetAsync("/cart").Json();
         Assert.Equal(psA2, Assert.Single(cart.GetProperty("items").EnumerateArray()).GetProperty("professionalServiceId").GetInt64());
         await client.Post("/cart/items", new { professionalServiceId = psA, quantity = 1 }).Json(404);

@@ -1,4 +1,3 @@
-using System.Net.Http.Headers;
 using System.Text.Json;
 using Xunit;
 
@@ -71,7 +70,7 @@ public class CatalogTests(ApiFactory api)
         {
             var read = (await admin.PostAsync($"{url}/background-image/upload", Upload("image/png")).Json()).GetProperty("backgroundImageUrl").GetString()!;
             Assert.Contains(folder, read);
-            Assert.Equal(Png, await s3.GetByteArrayAsync(read.Replace("https://", "http://")));
+            Assert.Equal(Http.Png, await s3.GetByteArrayAsync(read.Replace("https://", "http://")));
             await admin.PostAsync($"{url}/background-image/upload", Upload("text/plain")).Json(400);
         }
         await admin.PostAsync("/services/999999/background-image/upload", Upload("image/png")).Json(404);
@@ -221,13 +220,9 @@ public class CatalogTests(ApiFactory api)
             i18n = new[] { new { locale = "es", name }, new { locale = "en", name = "Hydration" } }
         }).Json(201));
 
-    private static readonly byte[] Png = [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A];
-
     private static MultipartFormDataContent Upload(string type)
     {
-        var file = new ByteArrayContent(Png);
-        file.Headers.ContentType = new MediaTypeHeaderValue(type);
-        return new MultipartFormDataContent { { file, "BackgroundImageFile", "fondo.png" } };
+        return new MultipartFormDataContent { { Http.FileContent(type), "BackgroundImageFile", "fondo.png" } };
     }
 
     private static async Task<int> Code(Task<HttpResponseMessage> pending) => (int)(await pending).StatusCode;

@@ -1,4 +1,3 @@
-using System.Net.Http.Headers;
 using Elvilia.Domain.Entities;
 using Elvilia.Domain.Enums;
 using Xunit;
@@ -29,7 +28,7 @@ public class CustomersTests(ApiFactory api)
         var url = photo.GetProperty("profilePhotoUrl").GetString()!;
         Assert.Contains("profiles/customers", url);
         using var s3 = new HttpClient();
-        Assert.Equal(4, (await s3.GetByteArrayAsync(url.Replace("https://", "http://"))).Length);
+        Assert.Equal(Http.Png, await s3.GetByteArrayAsync(url.Replace("https://", "http://")));
         await me.PutAsync("/customers/me/upload", Form("text/plain")).Json(400);
     }
 
@@ -51,12 +50,12 @@ public class CustomersTests(ApiFactory api)
         await me.Put($"/customers/me/addresses/{home}", new { regionId = 999999 }).Json(400);
         await me.Post("/customers/me/addresses", new { addressLine1 = "X", countryId = 999999 }).Json(400);
         await me.Post("/customers/me/addresses", new { addressLine1 = "X", countryId = place.CountryId, cityId = 999999 }).Json(400);
-        Assert.True((await me.SendAsync(Patch($"/customers/me/addresses/{home}/default"))).IsSuccessStatusCode);
+        Assert.True((await me.Patch($"/customers/me/addresses/{home}/default", new { isDefault = true })).IsSuccessStatusCode);
         var defaults = (await me.GetAsync("/customers/me/addresses").Json()).EnumerateArray().Where(a => a.GetProperty("isDefault").GetBoolean());
         Assert.Equal(home, Assert.Single(defaults).GetProperty("id").GetInt64());
 
         await other.Put($"/customers/me/addresses/{home}", new { postalCode = "1" }).Json(404);
-        await other.SendAsync(Patch($"/customers/me/addresses/{home}/default")).Json(404);
+        await other.Patch($"/customers/me/addresses/{home}/default", new { isDefault = true }).Json(404);
         await other.DeleteAsync($"/customers/me/addresses/{home}").Json(204);
 
         await me.DeleteAsync($"/customers/me/addresses/{home}").Json(204);
@@ -125,25 +124,20 @@ public class CustomersTests(ApiFactory api)
         var id = api.UserId(await api.Customer("estado@cli.test"));
         var login = new { email = "estado@cli.test", password = "Secreto123!" };
 
-        var off = await admin.SendAsync(Patch($"/admin/customers/{id}/user-status", new { isActive = false })).Json();
+        var off = await admin.Patch($"/admin/customers/{id}/user-status", new { isActive = false }).Json();
         Assert.False(off.GetProperty("isActive").GetBoolean());
         await api.CreateClient().Post("/auth/login", login).Json(401);
 
-        await admin.SendAsync(Patch($"/admin/customers/{id}/user-status", new { isActive = true })).Json();
+        await admin.Patch($"/admin/customers/{id}/user-status", new { isActive = true }).Json();
         await api.CreateClient().Post("/auth/login", login).Json();
-        await admin.SendAsync(Patch($"/admin/customers/{Guid.NewGuid()}/user-status", new { isActive = false })).Json(404);
+        await admin.Patch($"/admin/customers/{Guid.NewGuid()}/user-status", new { isActive = false }).Json(404);
     }
 
     private static async Task<long> Address(HttpClient client, object body)
         => (await client.Post("/customers/me/addresses", body).Json()).GetProperty("id").GetInt64();
 
-    private static HttpRequestMessage Patch(string url, object? body = null)
-        => new(HttpMethod.Patch, url) { Content = System.Net.Http.Json.JsonContent.Create(body ?? new { isDefault = true }) };
-
     private static MultipartFormDataContent Form(string type)
     {
-        var file = new ByteArrayContent([0x89, 0x50, 0x4E, 0x47]);
-        file.Headers.ContentType = new MediaTypeHeaderValue(type);
-        return new MultipartFormDataContent { { new StringContent("Eva L"), "FullName" }, { file, "ProfilePhotoFile", "yo.png" } };
+        return new MultipartFormDataContent { { new StringContent("Eva L"), "FullName" }, { Http.FileContent(type), "ProfilePhotoFile", "yo.png" } };
     }
 }

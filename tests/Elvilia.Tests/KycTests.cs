@@ -1,4 +1,3 @@
-using System.Net.Http.Headers;
 using System.Text.Json;
 using Elvilia.Domain.Enums;
 using Xunit;
@@ -156,20 +155,13 @@ public class KycTests(ApiFactory api)
             .Select(t => t.GetProperty("name").GetString()!).ToArray();
 
     private static MultipartFormDataContent Form(int typeId, string fileName, string contentType)
-        => new() { { new StringContent(typeId.ToString()), "DocumentTypeId" }, { File(contentType), "File", fileName } };
+        => new() { { new StringContent(typeId.ToString()), "DocumentTypeId" }, { Http.FileContent(contentType), "File", fileName } };
 
     private static MultipartFormDataContent CertificateForm(string contentType)
         => new()
         {
             { new StringContent("Uñas"), "CertificateName" },
             { new StringContent("Academia"), "IssuedBy" },
-            { File(contentType), "CertificateFile", "cert.pdf" }
+            { Http.FileContent(contentType), "CertificateFile", "cert.pdf" }
         };
-
-    private static ByteArrayContent File(string contentType)
-    {
-        var content = new ByteArrayContent("%PDF-1.4 prueba"u8.ToArray());
-        content.Headers.ContentType = new MediaTypeHeaderValue(contentType);
-        return content;
-    }
 }

@@ -1,4 +1,3 @@
-using System.Net.Http.Headers;
 using Elvilia.Domain.Enums;
 using Xunit;
 
@@ -23,21 +22,19 @@ public class OfflinePaymentTests(ApiFactory api)
         Assert.Equal("YAD", json.GetProperty("currencyCode").GetString());
 
         var bookingId = api.Booking(api.UserId(token), Guid.NewGuid(), place, BookingStatus.confirmed);
-        var receipt = new ByteArrayContent("%PDF-1.4 recibo"u8.ToArray());
-        receipt.Headers.ContentType = new MediaTypeHeaderValue("application/pdf");
         using var form = new MultipartFormDataContent
         {
             { new StringContent(bookingId.ToString()), "BookingId" },
             { new StringContent("booking_payment"), "RequestType" },
             { new StringContent("100"), "Amount" },
             { new StringContent(place.CurrencyId.ToString()), "CurrencyId" },
-            { receipt, "EvidenceFile", "recibo.pdf" }
+            { Http.FileContent("application/pdf"), "EvidenceFile", "recibo.pdf" }
         };
         var upload = await client.PostAsync("/payments/offline/requests/upload", form).Json();
         var readUrl = upload.GetProperty("evidenceUrl").GetString()!;
         Assert.Contains("payments/offline/", readUrl);
         var stored = await new HttpClient().GetByteArrayAsync(readUrl.Replace("https://", "http://"));
-        Assert.Equal("%PDF-1.4 recibo"u8.ToArray(), stored);
+        Assert.Equal(Http.Png, stored);
 
         var mine = await client.GetAsync("/payments/offline/my-requests").Json();
         Assert.Equal(2, mine.GetProperty("total").GetInt32());

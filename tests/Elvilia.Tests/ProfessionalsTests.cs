@@ -1,4 +1,3 @@
-using System.Net.Http.Headers;
 using System.Text.Json;
 using Xunit;
 
@@ -23,7 +22,7 @@ public class ProfessionalsTests(ApiFactory api)
         using var form = new MultipartFormDataContent
         {
             { new StringContent("Estilista"), "Profession" },
-            { Image(), "ProfileImageFile", "banner.png" }
+            { Http.FileContent("image/png"), "ProfileImageFile", "banner.png" }
         };
         var uploaded = await client.PutAsync("/professionals/me/upload", form).Json();
         Assert.Equal("Estilista", uploaded.GetProperty("profession").GetString());
@@ -43,12 +42,12 @@ public class ProfessionalsTests(ApiFactory api)
         var place = await api.Place(await api.Admin("geo-onb@pro.test"), "PB");
         var client = api.As((await api.Professional("onb@pro.test", place)).Token);
 
-        var set = await client.PatchAsync("/professionals/me/onboarding", JsonContent(new { status = " Services " })).Json();
+        var set = await client.Patch("/professionals/me/onboarding", new { status = " Services " }).Json();
         Assert.Equal("services", set.GetProperty("status").GetString());
         Assert.Equal("services", (await client.GetAsync("/professionals/me/onboarding").Json()).GetProperty("status").GetString());
 
-        await client.PatchAsync("/professionals/me/onboarding", JsonContent(new { status = "active" })).Json(400);
-        await client.PatchAsync("/professionals/me/onboarding", JsonContent(new { status = "otro" })).Json(400);
+        await client.Patch("/professionals/me/onboarding", new { status = "active" }).Json(400);
+        await client.Patch("/professionals/me/onboarding", new { status = "otro" }).Json(400);
     }
 
     [Fact]
@@ -67,7 +66,7 @@ public class ProfessionalsTests(ApiFactory api)
         Assert.Equal("Calle B 22", updated.GetProperty("addressLine1").GetString());
 
         Assert.True((await client.PatchAsync($"/professionals/me/locations/{b}/primary", null).Json()).GetProperty("isPrimary").GetBoolean());
-        var off = await client.PatchAsync($"/professionals/me/locations/{b}/status", JsonContent(new { isActive = false })).Json();
+        var off = await client.Patch($"/professionals/me/locations/{b}/status", new { isActive = false }).Json();
         Assert.False(off.GetProperty("isPrimary").GetBoolean());
 
         var hours = await client.Put($"/professionals/me/locations/{a}/opening-hours", new
@@ -165,7 +164,7 @@ public class ProfessionalsTests(ApiFactory api)
         Assert.True(checks.GetProperty("hasMainAddress").GetBoolean());
         Assert.False(checks.GetProperty("isReadyToPublish").GetBoolean());
 
-        var blocked = await client.PatchAsync($"/admin/professionals/{id}/user-status", JsonContent(new { isActive = false })).Json();
+        var blocked = await client.Patch($"/admin/professionals/{id}/user-status", new { isActive = false }).Json();
         Assert.False(blocked.GetProperty("isActive").GetBoolean());
 
         Assert.Equal("active", (await client.PostAsync($"/admin/professionals/{id}/publish", null).Json()).GetProperty("onboardingStatus").GetString());
@@ -196,7 +195,7 @@ public class ProfessionalsTests(ApiFactory api)
         var b = (await client.Post(url, Location(place, "Calle B")).Json()).GetProperty("id").GetInt64();
         Assert.Equal("Calle B2", (await client.Put($"{url}/{b}", Location(place, "Calle B2")).Json()).GetProperty("addressLine1").GetString());
         Assert.True((await client.PatchAsync($"{url}/{b}/primary", null).Json()).GetProperty("isPrimary").GetBoolean());
-        Assert.False((await client.PatchAsync($"{url}/{a}/status", JsonContent(new { isActive = false })).Json()).GetProperty("isActive").GetBoolean());
+        Assert.False((await client.Patch($"{url}/{a}/status", new { isActive = false }).Json()).GetProperty("isActive").GetBoolean());
         await client.Put($"{url}/{b}/opening-hours", new { items = new[] { new { dayOfWeek = 2, openTime = "10:00", closeTime = "14:00" } } }).Json();
         await client.DeleteAsync($"{url}/{a}").Json(204);
 
@@ -237,14 +236,4 @@ public class ProfessionalsTests(ApiFactory api)
 
     private static object Location(Place place, string address)
         => new { countryId = place.CountryId, regionId = place.RegionId, cityId = place.CityId, addressLine1 = address, isActive = true };
-
-    private static StringContent JsonContent(object body)
-        => new(JsonSerializer.Serialize(body), System.Text.Encoding.UTF8, "application/json");
-
-    private static ByteArrayContent Image()
-    {
-        var content = new ByteArrayContent([0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A]);
-        content.Headers.ContentType = new MediaTypeHeaderValue("image/png");
-        return content;
-    }
 }
