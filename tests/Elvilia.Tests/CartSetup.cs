@@ -1,4 +1,3 @@
-using Elvilia.Domain.Entities;
 using Elvilia.Domain.Enums;
 
 namespace Elvilia.Tests;
@@ -24,15 +23,10 @@ public static class CartSetup
     /// <summary>A booking row written straight to the database (the booking routes are another job's).</summary>
     public static Guid Booking(this ApiFactory api, Guid customerId, Guid professionalId, Place place, BookingStatus status, decimal total = 100m)
     {
-        var booking = new Booking
-        {
-            Id = Guid.NewGuid(), CountryId = place.CountryId, CityId = place.CityId, CustomerId = customerId,
-            ProfessionalId = professionalId, Status = status, ServiceLocationType = ServiceLocationType.professional_location,
-            ScheduledStartUtc = DateTime.UtcNow.AddDays(2), Timezone = "UTC", SubtotalAmount = total,
-            SubtotalCurrencyId = place.CurrencyId, FeePlatformCurrencyId = place.CurrencyId, TotalAmount = total,
-            TotalCurrencyId = place.CurrencyId, BaseCurrencyId = place.CurrencyId, BaseTotalAmount = total, FxRateToBase = 1m,
-            CreatedAt = DateTime.UtcNow, UpdatedAt = DateTime.UtcNow
-        };
+        var start = DateTime.UtcNow.AddDays(2);
+        var booking = AgendaTests.Booking(professionalId, place, status, start, start.AddHours(1));
+        booking.CustomerId = customerId;
+        booking.SubtotalAmount = booking.TotalAmount = booking.BaseTotalAmount = total;
         api.Db(db => { db.Bookings.Add(booking); return db.SaveChanges(); });
         return booking.Id;
     }

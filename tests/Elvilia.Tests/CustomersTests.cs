@@ -92,12 +92,12 @@ public class CustomersTests(ApiFactory api)
         api.Db(db =>
         {
             foreach (var status in new[] { BookingStatus.pending, BookingStatus.completed, BookingStatus.completed, BookingStatus.cancelled, BookingStatus.no_show })
-                db.Bookings.Add(new Booking
-                {
-                    Id = Guid.NewGuid(), CustomerId = id, ProfessionalId = Guid.NewGuid(), CountryId = place.CountryId, Status = status,
-                    Timezone = "America/Lima", TotalAmount = 40, TotalCurrencyId = place.CurrencyId,
-                    ScheduledStartUtc = DateTime.UtcNow, CreatedAt = DateTime.UtcNow, UpdatedAt = DateTime.UtcNow
-                });
+            {
+                var booking = AgendaTests.Booking(Guid.NewGuid(), place, status, DateTime.UtcNow, DateTime.UtcNow.AddHours(1));
+                booking.CustomerId = id;
+                booking.TotalAmount = 40;
+                db.Bookings.Add(booking);
+            }
             return db.SaveChanges();
         });
         var admin = api.As(token);
