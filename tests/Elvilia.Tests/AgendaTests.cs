@@ -146,6 +146,7 @@ public class AgendaTests(ApiFactory api)
         {
             db.Bookings.Add(Booking(id, place, BookingStatus.confirmed, Utc(14, 15, 30), Utc(14, 16, 30)));
             db.Bookings.Add(Booking(id, place, BookingStatus.cancelled, Utc(14, 17, 0), Utc(14, 17, 30)));
+            db.Bookings.Add(Booking(id, place, BookingStatus.cancelled_customer, Utc(14, 12, 0), Utc(14, 12, 30)));
             return db.SaveChanges();
         });
 

@@ -197,6 +197,9 @@ public class BookingsTests(ApiFactory api)
         Assert.False(quote.GetProperty("isFreeCancellation").GetBoolean());
         Assert.Equal(10m, quote.GetProperty("penaltyAmount").GetDecimal());
         Assert.Equal(40m, quote.GetProperty("refundAmount").GetDecimal());
+        await api.As(s.Pro.Token).Put("/professionals/me/cancellation-policy", new { freeCancellationHours = 24, lateCancellationPenaltyType = "amount", lateCancellationPenaltyValue = 15 }).Json();
+        var amount = await customer.GetAsync($"/bookings/{await Book(s, DateTime.UtcNow.AddHours(7))}/cancellation-quote").Json();
+        Assert.Equal((15m, 35m), (amount.GetProperty("penaltyAmount").GetDecimal(), amount.GetProperty("refundAmount").GetDecimal()));
 
         var refundRequested = await customer.Post($"/bookings/{late}/cancel", new { reason = "tarde", requestRefund = true }).Json();
         Assert.Equal("refund_requested", Status(refundRequested));
@@ -319,6 +322,8 @@ public class BookingsTests(ApiFactory api)
         Assert.Equal("confirmed", Status(await admin.Put($"/admin/bookings/{id}/status", new { newStatus = "confirmed" }).Json()));
         Assert.Equal("cancelled_admin", Status(await admin.Post($"/admin/bookings/{id}/cancel", new { reason = "admin" }).Json()));
         Assert.Equal("cancelled_admin", (await admin.GetAsync($"/admin/bookings/{id}/financial-summary").Json()).GetProperty("bookingStatus").GetString());
+        await admin.Post($"/admin/bookings/{id}/reschedule", new { scheduledStartUtc = Start.AddDays(3) }).Json(400);
+        await admin.Post($"/admin/bookings/{id}/reassign", new { professionalId = s.Pro.Id, professionalServiceId = s.Pro.ServiceId }).Json(400);
     }
 
     [Fact]

@@ -150,8 +150,11 @@ public class CatalogTests(ApiFactory api)
         var service = Assert.Single(item.GetProperty("services").EnumerateArray());
         Assert.Equal("Hidratación", service.GetProperty("name").GetString());
         Assert.Equal(40m, service.GetProperty("priceAmount").GetDecimal());
+        Assert.Equal("HCD", service.GetProperty("currencyCode").GetString());
         Assert.Equal("09:00", Assert.Single(item.GetProperty("schedule").EnumerateArray()).GetProperty("openTime").GetString());
         Assert.Equal(offer.CategoryId, item.GetProperty("categories")[0].GetProperty("id").GetInt32());
+        var other = all.GetProperty("items").EnumerateArray().Single(i => i.GetProperty("id").GetGuid() == otherId);
+        Assert.Equal("Hidratación HC", Assert.Single(other.GetProperty("categories").EnumerateArray()).GetProperty("name").GetString());
 
         var page = await client.GetAsync($"{city}&page=2&pageSize=1").Json();
         Assert.Equal(2, page.GetProperty("totalPages").GetInt32());

@@ -89,9 +89,11 @@ public class CustomersTests(ApiFactory api)
         var customerToken = await api.Customer("detalle@cli.test");
         var id = api.UserId(customerToken);
         var address = await Address(api.As(customerToken), new { addressLine1 = "Calle 9", countryId = place.CountryId, cityId = place.CityId, isDefault = true });
+        await api.As(customerToken).PutAsync("/customers/me/upload", Form("image/png")).Json();
+        await api.As(customerToken).Put("/customers/me", new { fullName = "Ana M. Ruiz", phoneNumber = "987654321", phoneCountryCode = "+51" }).Json();
         api.Db(db =>
         {
-            foreach (var status in new[] { BookingStatus.pending, BookingStatus.completed, BookingStatus.completed, BookingStatus.cancelled, BookingStatus.no_show })
+            foreach (var status in new[] { BookingStatus.pending, BookingStatus.completed, BookingStatus.completed, BookingStatus.cancelled, BookingStatus.cancelled_customer, BookingStatus.no_show })
             {
                 var booking = AgendaTests.Booking(Guid.NewGuid(), place, status, DateTime.UtcNow, DateTime.UtcNow.AddHours(1));
                 booking.CustomerId = id;
@@ -104,14 +106,20 @@ public class CustomersTests(ApiFactory api)
 
         var detail = await admin.GetAsync($"/admin/customers/{id}").Json();
         var summary = detail.GetProperty("bookingSummary");
-        Assert.Equal(5, summary.GetProperty("total").GetInt32());
+        Assert.Equal(6, summary.GetProperty("total").GetInt32());
         Assert.Equal(1, summary.GetProperty("pending").GetInt32());
         Assert.Equal(2, summary.GetProperty("completed").GetInt32());
-        Assert.Equal(1, summary.GetProperty("cancelled").GetInt32());
-        Assert.Equal(5, detail.GetProperty("recentBookings").GetArrayLength());
+        Assert.Equal(2, summary.GetProperty("cancelled").GetInt32());
+        Assert.Equal(6, detail.GetProperty("recentBookings").GetArrayLength());
         Assert.Equal("IDD", detail.GetProperty("recentBookings")[0].GetProperty("currencyCode").GetString());
         var listed = Assert.Single(detail.GetProperty("addresses").EnumerateArray());
         Assert.Equal("Ciudad ID", listed.GetProperty("cityName").GetString());
+        var row = Assert.Single((await admin.GetAsync("/admin/customers?q=987654321").Json()).GetProperty("items").EnumerateArray());
+        foreach (var shown in new[] { detail, row })
+        {
+            Assert.Equal(new[] { "Ana M. Ruiz", "987654321", "+51" }, new[] { "fullName", "phoneNumber", "phoneCountryCode" }.Select(p => shown.GetProperty(p).GetString()));
+            Assert.Contains("profiles/customers", shown.GetProperty("profilePhotoUrl").GetString());
+        }
 
         Assert.Equal(address, Assert.Single((await admin.GetAsync($"/admin/customers/{id}/addresses").Json()).EnumerateArray()).GetProperty("id").GetInt64());
         await admin.GetAsync($"/admin/customers/{Guid.NewGuid()}").Json(404);

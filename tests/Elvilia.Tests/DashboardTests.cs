@@ -37,6 +37,7 @@ public class DashboardTests(ApiFactory api)
             var old = Booking(proId, place, BookingStatus.completed, today.AddDays(-9));
             var threeDaysAgo = Booking(proId, place, BookingStatus.completed, today.AddDays(-3));
             db.Bookings.AddRange(old, threeDaysAgo, completedToday, Booking(proId, place, BookingStatus.cancelled, today.AddHours(2)),
+                Booking(proId, place, BookingStatus.cancelled_customer, today.AddHours(3)),
                 Booking(proId, place, BookingStatus.confirmed, today.AddDays(-1)));
             db.SaveChanges();
             db.BookingItems.AddRange(Item(completedToday.Id, psCut.Id, 400), Item(threeDaysAgo.Id, psCut.Id, 400), Item(old.Id, psDye.Id, 5000));
@@ -48,7 +49,7 @@ public class DashboardTests(ApiFactory api)
         var summary = await admin.GetAsync(url).Json();
         var after = summary.GetProperty("metrics");
         int Delta(string name) => after.GetProperty(name).GetInt32() - before.GetProperty(name).GetInt32();
-        Assert.Equal([1, 1, 2, 4, 1, 1, 2, 1, 1, 1], new[]
+        Assert.Equal([1, 1, 3, 5, 1, 1, 2, 2, 1, 1], new[]
         {
             "professionalsTotal", "customersTotal", "bookingsToday", "bookingsWeek", "bookingsYesterday", "bookingsPrevWeek",
             "bookingsCompletedWeek", "bookingsCancelledWeek", "pendingKycDocuments", "pendingCertificates"
@@ -69,7 +70,7 @@ public class DashboardTests(ApiFactory api)
         Assert.Equal(7, daily.GetArrayLength());
         Assert.Equal(today, daily[6].GetProperty("dateUtc").GetDateTime());
         var dayAfter = Today(summary);
-        Assert.Equal((dayBefore.Total + 2, dayBefore.Completed + 1, dayBefore.Cancelled + 1), dayAfter);
+        Assert.Equal((dayBefore.Total + 3, dayBefore.Completed + 1, dayBefore.Cancelled + 2), dayAfter);
         Assert.Equal(90, (await admin.GetAsync("/admin/dashboard/summary?windowDays=200").Json()).GetProperty("dailyBookings").GetArrayLength());
     }
 

@@ -85,7 +85,7 @@ public class KycTests(ApiFactory api)
         var admin = api.As(await api.Admin("adm-cert@kyc.test"));
         var url = $"/professionals/{id}/certificates";
 
-        var json = (await client.Post(url, new { certificateName = "Cosmetología", issuedBy = "Instituto", certificateUrl = "https://example.com/c.pdf" }).Json())
+        var json = (await client.Post(url, new { certificateName = "Cosmetología", issuedBy = "Instituto", issueDate = "2024-03-01", certificateUrl = "https://example.com/c.pdf" }).Json())
             .GetProperty("id").GetInt64();
         await client.Post(url, new { certificateName = "Mal", certificateUrl = "sin-url" }).Json(400);
         using var form = CertificateForm("application/pdf");
@@ -94,7 +94,8 @@ public class KycTests(ApiFactory api)
         await client.PostAsync($"{url}/upload", bad).Json(400);
         Assert.Contains("/certificates/", api.Db(db => db.ProfessionalCertificates.Single(c => c.Id == uploaded).CertificateUrl));
 
-        Assert.Equal(2, (await client.GetAsync(url).Json()).GetArrayLength());
+        var dates = (await client.GetAsync(url).Json()).EnumerateArray().Select(c => c.GetProperty("issueDate").GetString()![..10]).Order();
+        Assert.Equal(["2023-05-05", "2024-03-01"], dates);
         Assert.Equal(403, (int)(await client.Put($"{url}/{json}/status", new { status = "approved" })).StatusCode);
         await admin.Put($"{url}/{json}/status", new { status = "Aprobado" }).Json(400);
         Assert.Equal("approved", (await admin.Put($"{url}/{json}/status", new { status = "approved" }).Json()).GetProperty("status").GetString());
@@ -162,6 +163,7 @@ public class KycTests(ApiFactory api)
         {
             { new StringContent("Uñas"), "CertificateName" },
             { new StringContent("Academia"), "IssuedBy" },
+            { new StringContent("2023-05-05"), "IssueDate" },
             { Http.FileContent(contentType), "CertificateFile", "cert.pdf" }
         };
 }

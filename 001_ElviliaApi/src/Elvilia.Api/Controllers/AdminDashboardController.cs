@@ -115,7 +115,7 @@ public class AdminDashboardController : ControllerBase
 
         var bookingsCancelledWeek = await _db.Bookings
             .AsNoTracking()
-            .Where(b => b.ScheduledStartUtc >= weekStartUtc && b.ScheduledStartUtc < tomorrowUtc && b.Status == BookingStatus.cancelled)
+            .Where(b => b.ScheduledStartUtc >= weekStartUtc && b.ScheduledStartUtc < tomorrowUtc && (b.Status == BookingStatus.cancelled || b.Status == BookingStatus.cancelled_customer || b.Status == BookingStatus.cancelled_professional || b.Status == BookingStatus.cancelled_admin || b.Status == BookingStatus.cancelled_other))
             .CountAsync(ct);
 
         // Operational buckets.
@@ -206,7 +206,7 @@ public class AdminDashboardController : ControllerBase
                 Total = g.Count(),
                 // Backend enum values: Completed = 3, Cancelled = 4.
                 Completed = g.Count(x => x.Status == BookingStatus.completed),
-                Cancelled = g.Count(x => x.Status == BookingStatus.cancelled),
+                Cancelled = g.Count(x => x.Status == BookingStatus.cancelled || x.Status == BookingStatus.cancelled_customer || x.Status == BookingStatus.cancelled_professional || x.Status == BookingStatus.cancelled_admin || x.Status == BookingStatus.cancelled_other),
             })
             .ToListAsync(ct);
 

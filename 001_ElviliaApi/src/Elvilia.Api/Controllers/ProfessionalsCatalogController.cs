@@ -109,12 +109,14 @@ public class ProfessionalsCatalogController : ControllerBase
         // 3. Categorías por profesional
         var categoryRows = await serviceQuery
             .Where(x => professionalIds.Contains(x.ps.ProfessionalId))
-            .Select(x => new { x.ps.ProfessionalId, x.s.CategoryId, Name = x.s.Slug })
+            .Join(_db.ServiceCategories.AsNoTracking(), x => x.s.CategoryId, c => c.Id, (x, c) => new { x.ps.ProfessionalId, x.s.CategoryId, Name = c.Slug })
             .ToListAsync(ct);
+        var categoryIds = categoryRows.Select(c => c.CategoryId).Distinct().ToList();
+        var categoryTranslations = await _db.ServiceCategoriesI18n.AsNoTracking().Where(t => categoryIds.Contains(t.CategoryId)).ToListAsync(ct);
 
         var categoriesByProfessional = categoryRows
             .GroupBy(c => c.ProfessionalId)
-            .ToDictionary(g => g.Key, g => g.GroupBy(x => x.CategoryId).Select(x => new ProfessionalCategoryDto { Id = x.Key, Name = x.First().Name }).ToList());
+            .ToDictionary(g => g.Key, g => g.GroupBy(x => x.CategoryId).Select(x => new ProfessionalCategoryDto { Id = x.Key, Name = categoryTranslations.Where(t => t.CategoryId == x.Key).OrderBy(t => locale != null && t.Locale == locale ? 0 : 1).ThenBy(t => t.Locale).Select(t => t.Name).FirstOrDefault() ?? x.First().Name }).ToList());
 
         foreach (var item in items)
             item.Categories = categoriesByProfessional.TryGetValue(item.Id, out var cats) ? cats : new List<ProfessionalCategoryDto>();
@@ -131,11 +133,7 @@ public class ProfessionalsCatalogController : ControllerBase
 
             var currencyMap = await (from p in _db.ProfessionalProfiles.AsNoTracking()
                     where professionalIds.Contains(p.UserId)
-                    from c in _db.Cities.AsNoTracking()
-                    where c.Id == p.CityId
-                    join cc in _db.CountryCurrencies.AsNoTracking() on p.CountryId equals cc.CountryId
-                    join i in _db.Currencies.AsNoTracking() on cc.CurrenciesId equals i.Id
-                    where cc.IsActive
+                    join i in _db.Currencies.AsNoTracking() on p.DefaultCurrencyId equals i.Id
                     select new { p.UserId, i.Code })
                 .ToDictionaryAsync(x => x.UserId, x => x.Code, ct);
 

@@ -377,7 +377,7 @@ public partial class BookingService : IBookingService
         }
 
         var oldStatus = booking.Status;
-        if (booking.Status is BookingStatus.completed or BookingStatus.cancelled)
+        if (booking.Status is BookingStatus.completed or BookingStatus.cancelled || IsCancellationStatus(booking.Status))
         {
             throw new AppException(StatusCodes.Status400BadRequest, "No se puede reprogramar una reserva finalizada o cancelada.");
         }

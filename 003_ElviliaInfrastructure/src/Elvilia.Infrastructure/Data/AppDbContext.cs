@@ -18,7 +18,6 @@ public class AppDbContext : DbContext
     public DbSet<UserAddress> UserAddresses => Set<UserAddress>();
     public DbSet<Currency> Currencies => Set<Currency>();
     public DbSet<Country> Countries => Set<Country>();
-    public DbSet<CountryCurrency> CountryCurrencies => Set<CountryCurrency>();
     public DbSet<Region> Regions => Set<Region>();
     public DbSet<City> Cities => Set<City>();
     public DbSet<Zone> Zones => Set<Zone>();
@@ -57,9 +56,10 @@ public class AppDbContext : DbContext
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
         modelBuilder.Entity<AppUserRole>().HasKey(x => new { x.UserId, x.RoleId });
-        modelBuilder.Entity<CountryCurrency>().HasKey(x => new { x.CountryId, x.CurrenciesId });
         modelBuilder.Entity<ServiceI18n>().HasKey(x => new { x.ServiceId, x.Locale });
         modelBuilder.Entity<ServiceCategoryI18n>().HasKey(x => new { x.CategoryId, x.Locale });
         modelBuilder.Entity<ProfessionalLocationService>().HasKey(x => new { x.ProfessionalLocationId, x.ProfessionalServiceId });
+        modelBuilder.Entity<ProfessionalCertificate>().Property(x => x.IssueDate).HasColumnType("date");
+        modelBuilder.Entity<ProfessionalCertificate>().Property(x => x.ExpirationDate).HasColumnType("date");
     }
 }

@@ -120,7 +120,7 @@ public class ProfessionalAvailabilityService : IProfessionalAvailabilityService
         var bookings = await _db.Bookings
             .AsNoTracking()
             .Where(b => b.ProfessionalId == professionalId
-                        && b.Status != BookingStatus.cancelled
+                        && !(b.Status == BookingStatus.cancelled || b.Status == BookingStatus.cancelled_customer || b.Status == BookingStatus.cancelled_professional || b.Status == BookingStatus.cancelled_admin || b.Status == BookingStatus.cancelled_other)
                         && b.ScheduledEndUtc > fromUtc
                         && b.ScheduledStartUtc < toUtc)
             .Select(b => new { Start = b.ScheduledStartUtc, End = b.ScheduledEndUtc ?? b.ScheduledStartUtc })

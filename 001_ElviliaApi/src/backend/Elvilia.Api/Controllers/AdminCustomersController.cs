@@ -92,10 +92,10 @@ public class AdminCustomersController : ControllerBase
                 c.User.IsActive,
                 c.User.FirstName,
                 c.User.LastName,
-                c.User.FullName,
-                c.User.ProfilePhotoUrl,
-                c.User.PhoneCountryCode,
-                c.User.PhoneNumber,
+                FullName = c.FullName ?? c.User.FullName,
+                ProfilePhotoUrl = c.ProfilePhotoUrl ?? c.User.ProfilePhotoUrl,
+                PhoneCountryCode = c.PhoneCountryCode ?? c.User.PhoneCountryCode,
+                PhoneNumber = c.PhoneNumber ?? c.User.PhoneNumber,
                 c.DocumentNumber,
                 c.CityId,
                 c.DefaultCityId,
@@ -210,7 +210,7 @@ public class AdminCustomersController : ControllerBase
                 Accepted = g.Count(x => x.Status == BookingStatus.accepted),
                 InProgress = g.Count(x => x.Status == BookingStatus.in_progress),
                 Completed = g.Count(x => x.Status == BookingStatus.completed),
-                Cancelled = g.Count(x => x.Status == BookingStatus.cancelled),
+                Cancelled = g.Count(x => x.Status == BookingStatus.cancelled || x.Status == BookingStatus.cancelled_customer || x.Status == BookingStatus.cancelled_professional || x.Status == BookingStatus.cancelled_admin || x.Status == BookingStatus.cancelled_other),
                 LastBookingAt = g.Max(x => x.CreatedAt),
             })
             .FirstOrDefaultAsync(ct) ?? new AdminCustomerBookingSummaryDto();
@@ -260,8 +260,8 @@ public class AdminCustomersController : ControllerBase
                 .FirstOrDefaultAsync(ct)
             : null;
 
-        var fn = !string.IsNullOrWhiteSpace(user.FullName)
-            ? user.FullName!
+        var fn = !string.IsNullOrWhiteSpace(profile.FullName ?? user.FullName)
+            ? (profile.FullName ?? user.FullName)!
             : string.Join(' ', new[] { user.FirstName, user.LastName }
                 .Where(x => !string.IsNullOrWhiteSpace(x)));
 
@@ -275,9 +275,9 @@ public class AdminCustomersController : ControllerBase
             FullName = fn,
             ProfilePhotoUrl = await _fileStorage.GetReadUrlAsync(
                 profile.ProfilePhotoUrl ?? user.ProfilePhotoUrl ?? string.Empty, ct),
-            PhoneCountryCode = user.PhoneCountryCode,
-            PhoneCountryIso = user.PhoneCountryIso,
-            PhoneNumber = user.PhoneNumber,
+            PhoneCountryCode = profile.PhoneCountryCode ?? user.PhoneCountryCode,
+            PhoneCountryIso = profile.PhoneCountryIso ?? user.PhoneCountryIso,
+            PhoneNumber = profile.PhoneNumber ?? user.PhoneNumber,
             DocumentNumber = profile.DocumentNumber,
             Bio = profile.Bio,
             Gender = profile.Gender,

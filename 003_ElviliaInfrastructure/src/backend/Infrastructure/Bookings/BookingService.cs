@@ -23,7 +23,7 @@ public partial class BookingService : IBookingService
         }
 
         BookingStatus oldStatus = booking.Status;
-        if (booking.Status is BookingStatus.completed or BookingStatus.cancelled)
+        if (booking.Status is BookingStatus.completed or BookingStatus.cancelled || IsCancellationStatus(booking.Status))
         {
             throw new AppException(400, "No se puede reasignar una reserva finalizada o cancelada.");
         }
@@ -204,7 +204,7 @@ public partial class BookingService : IBookingService
     private static string NormalizePenaltyType(string? value)
     {
         string candidate = (value ?? string.Empty).Trim().ToLowerInvariant();
-        return candidate is "fixed" or "percent" ? candidate : "percent";
+        return candidate is "fixed" or "percent" ? candidate : candidate == "amount" ? "fixed" : "percent";
     }
 
     private static string BuildCancellationAuditReason(
