@@ -83,6 +83,10 @@ public class AuthTests(ApiFactory api)
         await loggedIn.Post("/auth/logout", new { refreshToken = refresh }).Json();
         await client.Post("/auth/refresh", new { refreshToken = refresh }).Json(401);
         await client.Post("/auth/refresh", new { refreshToken = newRefresh }).Json(401);
+
+        var last = (await client.Post("/auth/login", new { email = "refresh@example.com", password = Password }).Json()).GetProperty("refreshToken").GetString();
+        api.Db(db => db.Users.Where(u => u.Email == "refresh@example.com").ExecuteUpdate(u => u.SetProperty(x => x.IsActive, false)));
+        await client.Post("/auth/refresh", new { refreshToken = last }).Json(401);
     }
 
     [Fact]

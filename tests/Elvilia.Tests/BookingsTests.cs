@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Elvilia.Domain.Entities;
 using Elvilia.Domain.Enums;
+using Microsoft.EntityFrameworkCore;
 using Xunit;
 
 namespace Elvilia.Tests;
@@ -164,9 +165,13 @@ public class BookingsTests(ApiFactory api)
         Assert.Equal(4, history.GetArrayLength());
         Assert.Equal("completed", history[0].GetProperty("newStatus").GetString());
 
+        var open = AgendaTests.Booking(s.Pro.Id, s.Place, BookingStatus.completed, Start.AddHours(3), Start);
+        open.ScheduledEndUtc = null;
+        api.Db(db => db.Bookings.Add(open).Context.SaveChanges());
         var appointments = await pro.GetAsync(
             $"/professionals/{s.Pro.Id}/appointments?fromUtc={Start.AddDays(-1):O}&toUtc={Start.AddDays(1):O}&status=completed").Json();
         Assert.Contains(id.ToString(), appointments.GetRawText());
+        Assert.Contains(open.Id.ToString(), appointments.GetRawText());
         var none = await pro.GetAsync(
             $"/professionals/{s.Pro.Id}/appointments?fromUtc={Start.AddDays(-1):O}&toUtc={Start.AddDays(1):O}&status=confirmed").Json();
         Assert.DoesNotContain(id.ToString(), none.GetRawText());
@@ -203,6 +208,7 @@ public class BookingsTests(ApiFactory api)
 
         var refundRequested = await customer.Post($"/bookings/{late}/cancel", new { reason = "tarde", requestRefund = true }).Json();
         Assert.Equal("refund_requested", Status(refundRequested));
+        await customer.Post($"/bookings/{late}/cancel", new { reason = "otra vez", requestRefund = true }).Json(400);
         var summary = await customer.GetAsync($"/bookings/{late}/financial-summary").Json();
         Assert.Equal(10m, summary.GetProperty("cancellationFeeAmount").GetDecimal());
         Assert.Equal(40m, summary.GetProperty("refunds")[0].GetProperty("amount").GetDecimal());
@@ -237,9 +243,12 @@ public class BookingsTests(ApiFactory api)
         var admin = api.As(s.Admin);
         var paid = await Book(s, Start);
         var rejected = await Book(s, Start.AddDays(1));
+        var active = await Book(s, Start.AddDays(2));
 
+        await customer.Post($"/bookings/{paid}/refund", new { action = "request", amount = 500 }).Json(400);
         var requested = await customer.Post($"/bookings/{paid}/refund", new { action = "request", reason = "no vino" }).Json();
         Assert.Equal("refund_requested", requested.GetProperty("bookingStatus").GetString());
+        await customer.Post($"/bookings/{paid}/refund", new { action = "request", reason = "otra" }).Json(400);
         await customer.Post($"/bookings/{paid}/refund", new { action = "approve" }).Json(403);
 
         Assert.Equal("approved", (await admin.Post($"/admin/bookings/{paid}/refund", new { action = "approve" }).Json()).GetProperty("lastRefundStatus").GetString());
@@ -253,6 +262,10 @@ public class BookingsTests(ApiFactory api)
         Assert.Equal(("cancelled_customer", "rejected"),
             (refused.GetProperty("bookingStatus").GetString(), refused.GetProperty("lastRefundStatus").GetString()));
         await admin.Post($"/admin/bookings/{rejected}/refund", new { action = "process" }).Json(400);
+
+        await customer.Post($"/bookings/{active}/refund", new { action = "request" }).Json();
+        var kept = await admin.Post($"/admin/bookings/{active}/refund", new { action = "reject" }).Json();
+        Assert.Equal("awaiting_confirmation", kept.GetProperty("bookingStatus").GetString());
     }
 
     [Fact]
@@ -307,6 +320,7 @@ public class BookingsTests(ApiFactory api)
         Assert.Equal((false, 409), (busy.GetProperty("isAvailable").GetBoolean(), busy.GetProperty("errorCode").GetInt32()));
 
         api.Mails.Sent.Clear();
+        api.Db(db => db.BookingItems.Where(i => i.BookingId == id).ExecuteDelete());
         var moved = await admin.Post($"/admin/bookings/{id}/reschedule", new { scheduledStartUtc = Start.AddDays(1), reason = "lluvia" }).Json();
         Assert.Equal(Start.AddDays(1), moved.GetProperty("scheduledStartUtc").GetDateTime());
         Assert.Contains(api.Mails.Sent, m => m.To == "cli-admin@reserva.test" && m.Subject == "Reserva reprogramada");

@@ -134,6 +134,13 @@ public class DashboardTests(ApiFactory api)
         var none = await admin.GetAsync(q + "customers&from=2000-01-01T00:00:00Z&to=2000-01-02T00:00:00Z").Json();
         Assert.Equal((0, 0), (none.GetProperty("total").GetInt32(), none.GetProperty("points").GetArrayLength()));
 
+        api.Db(db => db.UserAddresses.Add(new UserAddress { UserId = proId, AddressLine1 = "Salón", CountryId = place.CountryId, CityId = place.CityId, ZoneId = zone1 }).Context.SaveChanges());
+        Assert.Equal([$"{zone1}:1"], Zones(await admin.GetAsync(q + "professionals").Json()));
+        Assert.Empty(Zones(await admin.GetAsync(q + "professionals&from=2000-01-01T00:00:00Z&to=2000-01-02T00:00:00Z").Json()));
+        await api.CreateClient().Post("/auth/register-customer",
+            new { email = "c4-mapa@dash.test", password = "Secreto123!", countryId = place.CountryId, cityId = city2, defaultCityId = place.CityId }).Json();
+        Assert.Equal([$"{place.CityId}:1:-12.05"], Points(await admin.GetAsync(q + $"customers&cityId={place.CityId}").Json()));
+
         Assert.Equal(400, (int)(await admin.GetAsync(q + "ventas")).StatusCode);
     }
 

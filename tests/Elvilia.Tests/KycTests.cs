@@ -50,6 +50,11 @@ public class KycTests(ApiFactory api)
         Assert.All(mine.EnumerateArray(), d => Assert.Equal("Pending", d.GetProperty("status").GetString()));
         var urls = api.Db(db => db.ProfessionalKycDocuments.Where(d => d.ProfessionalId == id).Select(d => d.StorageUrl).ToList());
         Assert.Contains(urls, u => u.Contains($"kyc/{id:N}/{typeId}/"));
+
+        var (other, _, otherType) = await KycProfessional("ajeno", "KG");
+        var stored = urls.Single(u => u.Contains($"kyc/{id:N}/"));
+        await other.Post("/professionals/me/kyc-documents", new { documentTypeId = otherType, storageUrl = stored }).Json(400);
+        await other.Post("/professionals/me/kyc-documents", new { documentTypeId = otherType, storageUrl = new Uri(stored).AbsolutePath.TrimStart('/') }).Json(400);
     }
 
     [Fact]

@@ -50,7 +50,7 @@ public class ProfessionalAppointmentsController : ControllerBase
         var q = _db.Bookings.AsNoTracking()
             .Where(b => b.ProfessionalId == professionalId)
             .Where(b => b.ScheduledStartUtc < toUtc &&
-                        b.ScheduledEndUtc > fromUtc);
+                        (b.ScheduledEndUtc > fromUtc || (b.ScheduledEndUtc == null && b.ScheduledStartUtc >= fromUtc)));
 
         if (parsedStatus.HasValue)
         {

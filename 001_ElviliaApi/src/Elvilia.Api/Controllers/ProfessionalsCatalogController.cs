@@ -61,6 +61,9 @@ public class ProfessionalsCatalogController : ControllerBase
         int? categoryId, int? serviceId, int? cityId, string? q, int page, int pageSize, string? locale,
         bool includeServices, bool includeSchedule, CancellationToken ct)
     {
+        if (page < 1) page = 1;
+        if (pageSize < 1) pageSize = 10;
+
         // 1. Base Query para ProfessionalService
         var serviceQuery = from ps in _db.ProfessionalServices.AsNoTracking()
             join s in _db.Services.AsNoTracking() on ps.ServiceId equals s.Id

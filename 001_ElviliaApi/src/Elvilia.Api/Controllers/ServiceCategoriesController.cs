@@ -251,6 +251,7 @@ namespace Elvilia.Api.Controllers
                 IsActive = request.IsActive
             };
 
+            await using var tx = await _db.Database.BeginTransactionAsync(ct);
             _db.ServiceCategories.Add(entity);
             await _db.SaveChangesAsync(ct);
 
@@ -269,6 +270,7 @@ namespace Elvilia.Api.Controllers
             }
 
             await _db.SaveChangesAsync(ct);
+            await tx.CommitAsync(ct);
 
             var result = new ServiceCategoryCatalogDto
             {
@@ -300,6 +302,13 @@ namespace Elvilia.Api.Controllers
                 {
                     return BadRequest("Parent category not found.");
                 }
+            }
+
+            // Walk up from the new parent: reaching this category would close a cycle.
+            for (var ancestorId = request.ParentId; ancestorId.HasValue;
+                 ancestorId = await _db.ServiceCategories.AsNoTracking().Where(c => c.Id == ancestorId.Value).Select(c => c.ParentId).FirstOrDefaultAsync(ct))
+            {
+                if (ancestorId.Value == id) return BadRequest("ParentId cannot be a descendant of the category.");
             }
 
             var entity = await _db.ServiceCategories.FirstOrDefaultAsync(c => c.Id == id, ct);

@@ -219,6 +219,7 @@ public class ServicesController : ControllerBase
             IsActive = request.IsActive
         };
 
+        await using var tx = await _db.Database.BeginTransactionAsync(ct);
         _db.Services.Add(entity);
 
         if (request.I18n.Count > 0)
@@ -239,6 +240,7 @@ public class ServicesController : ControllerBase
         }
 
         await _db.SaveChangesAsync(ct);
+        await tx.CommitAsync(ct);
 
         var result = new ServiceCatalogDto
         {

@@ -206,7 +206,9 @@ public class CouponService(AppDbContext db) : ICouponService
         if (!value.HasValue) return null;
         return value.Value.Kind == DateTimeKind.Utc
             ? value
-            : DateTime.SpecifyKind(value.Value, DateTimeKind.Utc);
+            : value.Value.Kind == DateTimeKind.Local
+                ? value.Value.ToUniversalTime()
+                : DateTime.SpecifyKind(value.Value, DateTimeKind.Utc);
     }
 
     private static void ValidateCouponRequest(CreateCouponRequest request)

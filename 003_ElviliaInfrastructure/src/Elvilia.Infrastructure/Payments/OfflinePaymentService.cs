@@ -47,6 +47,11 @@ public class OfflinePaymentService : IOfflinePaymentService
             throw new AppException(400, "Moneda invalida.");
         }
 
+        if (type == "booking_payment" && !request.BookingId.HasValue)
+        {
+            throw new AppException(400, "bookingId invalido en solicitud booking_payment.");
+        }
+
         if (request.BookingId.HasValue)
         {
             var booking = await _db.Bookings.AsNoTracking()

@@ -62,6 +62,13 @@ public class ProfessionalKycService : IProfessionalKycService
             throw new AppException(400, "Invalid document type.");
         }
 
+        // A reference that resolves to an object of the bucket must lie in this professional's own KYC folder.
+        var key = Uri.TryCreate(request.StorageUrl, UriKind.Absolute, out var uri) ? uri.AbsolutePath.TrimStart('/') : request.StorageUrl.Trim().TrimStart('/');
+        if (!key.StartsWith($"kyc/{professionalId:N}/") && await _fileStorage.GetReadUrlAsync(request.StorageUrl, ct) != request.StorageUrl)
+        {
+            throw new AppException(400, "Invalid storage reference.");
+        }
+
         var entity = new ProfessionalKycDocument
         {
             ProfessionalId = professionalId,

@@ -56,7 +56,7 @@ public class AdminAnalyticsController : ControllerBase
         var topZones = metric switch
         {
             "bookings" => await GetBookingsTopZonesAsync(from, to, countryId, cityId, top, ct),
-            "professionals" => await GetProfessionalsTopZonesAsync(countryId, cityId, top, ct),
+            "professionals" => await GetProfessionalsTopZonesAsync(from, to, countryId, cityId, top, ct),
             _ => await GetCustomersTopZonesAsync(from, to, countryId, cityId, top, ct),
         };
 
@@ -162,7 +162,7 @@ public class AdminAnalyticsController : ControllerBase
         if (to.HasValue) q = q.Where(c => c.CreatedAt <= to.Value);
 
         if (cityId.HasValue)
-            q = q.Where(c => c.CityId == cityId.Value || c.DefaultCityId == cityId.Value);
+            q = q.Where(c => (c.CityId ?? c.DefaultCityId) == cityId.Value);
 
         var projected = q
             .Select(c => new
@@ -233,9 +233,13 @@ public class AdminAnalyticsController : ControllerBase
     }
 
     private async Task<List<AdminGeoTopZoneDto>> GetProfessionalsTopZonesAsync(
-        int? countryId, int? cityId, int top, CancellationToken ct)
+        DateTime? from, DateTime? to, int? countryId, int? cityId, int top, CancellationToken ct)
     {
-        var q = _db.UserAddresses.AsNoTracking().Where(a => a.ZoneId != null);
+        // Addresses of professionals only, who joined in the range (as their points)
+        var professionals = _db.ProfessionalProfiles.AsNoTracking();
+        if (from.HasValue) professionals = professionals.Where(p => p.CreatedAt >= from.Value);
+        if (to.HasValue) professionals = professionals.Where(p => p.CreatedAt <= to.Value);
+        var q = _db.UserAddresses.AsNoTracking().Where(a => a.ZoneId != null && professionals.Any(p => p.UserId == a.UserId));
         if (countryId.HasValue) q = q.Where(a => a.CountryId == countryId.Value);
         if (cityId.HasValue) q = q.Where(a => a.CityId == cityId.Value);
 

@@ -424,9 +424,11 @@ public class ProfessionalService : IProfessionalService
         location.PostalCode = request.PostalCode;
         location.Lat = request.Lat;
         location.Lng = request.Lng;
+        if (!request.IsActive)
+            await SetLocationStatusAsync(userId, locationId, false, ct);
         location.IsActive = request.IsActive;
 
-        if (request.IsPrimary && !location.IsPrimary)
+        if (request.IsPrimary && request.IsActive && !location.IsPrimary)
         {
             var current = await _db.ProfessionalLocations
                 .Where(l => l.ProfessionalId == userId && l.IsPrimary)
@@ -500,6 +502,7 @@ public class ProfessionalService : IProfessionalService
         if (location is null)
             return;
 
+        await SetLocationStatusAsync(userId, locationId, false, ct);
         location.IsActive = false;
         location.IsPrimary = false;
         await _db.SaveChangesAsync(ct);
@@ -678,7 +681,9 @@ public class ProfessionalService : IProfessionalService
 
         if (cityId.HasValue)
         {
-            var cityExists = await _db.Cities.AsNoTracking().AnyAsync(c => c.Id == cityId.Value && (!regionId.HasValue || c.RegionId == regionId.Value), ct);
+            var cityExists = await _db.Cities.AsNoTracking().AnyAsync(c => c.Id == cityId.Value && (regionId.HasValue
+                ? c.RegionId == regionId.Value
+                : _db.Regions.Any(r => r.Id == c.RegionId && r.CountryId == countryId)), ct);
             if (!cityExists)
                 throw new AppException(400, regionId.HasValue ? "CityId inválido para la región indicada." : "CityId inválido.");
         }

@@ -285,7 +285,7 @@ public partial class BookingService : IBookingService
         string[] names = Enum.GetNames(typeof(BookingStatus));
         foreach (string name in names)
         {
-            if (string.Equals(name, normalized, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(name.Replace("_", string.Empty), normalized, StringComparison.OrdinalIgnoreCase))
             {
                 status = Enum.Parse<BookingStatus>(name, true);
                 return true;

@@ -142,9 +142,9 @@ public class AuthService : IAuthService
             throw new AppException(401, "Refresh token inválido o expirado.");
         }
 
-        if (stored.RevokedAt != null || stored.ExpiresAt <= DateTimeOffset.UtcNow)
+        if (stored.RevokedAt != null || stored.ExpiresAt <= DateTimeOffset.UtcNow || !stored.User.IsActive)
         {
-            await RevokeAllRefreshTokens(stored.UserId, "token_reuse_detected", ct);
+            if (stored.RevokedAt != null) await RevokeAllRefreshTokens(stored.UserId, "token_reuse_detected", ct);
             throw new AppException(401, "Refresh token inválido o expirado.");
         }
 

@@ -349,7 +349,7 @@ public class AdminBookingsController : ControllerBase
         var normalized = input.Replace("_", string.Empty).Replace("-", string.Empty).Replace(" ", string.Empty).Trim();
         foreach (var value in Enum.GetNames<BookingStatus>())
         {
-            if (!string.Equals(value, normalized, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(value.Replace("_", string.Empty), normalized, StringComparison.OrdinalIgnoreCase))
                 continue;
 
             status = Enum.Parse<BookingStatus>(value, true);

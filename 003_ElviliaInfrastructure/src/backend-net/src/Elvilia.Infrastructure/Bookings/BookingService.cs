@@ -18,9 +18,8 @@ public partial class BookingService : IBookingService
     {
         int? totalQty = await _db.BookingItems.AsNoTracking()
             .Where(i => i.BookingId == bookingId)
-            .Select(i => (int?)i.Quantity)
-            .FirstOrDefaultAsync(ct);
-        return totalQty.GetValueOrDefault(1) <= 0 ? 1 : totalQty!.Value;
+            .SumAsync(i => (int?)i.Quantity, ct);
+        return totalQty is > 0 ? totalQty.Value : 1;
     }
 
     private async Task SendBookingAdminChangeEmailsAsync(Guid customerId, Guid professionalId, string subject, string body, CancellationToken ct)
@@ -74,6 +73,8 @@ public partial class BookingService : IBookingService
 
         if (booking.Status == BookingStatus.completed)
             throw new AppException(StatusCodes.Status400BadRequest, "No se puede cancelar una reserva completada.");
+        if (booking.CancelledAt.HasValue || booking.Status is BookingStatus.cancelled or BookingStatus.refunded || IsCancellationStatus(booking.Status))
+            throw new AppException(StatusCodes.Status400BadRequest, "La reserva ya está cancelada.");
 
         var oldStatus = booking.Status;
         var now = DateTime.UtcNow;
@@ -174,9 +175,13 @@ public partial class BookingService : IBookingService
         if (action == "request")
         {
             var quote = await BuildCancellationQuoteAsync(booking, isProfessional || isAdmin, now, ct);
+            if (booking.Status is BookingStatus.refund_requested or BookingStatus.refunded)
+                throw new AppException(StatusCodes.Status400BadRequest, "La reserva ya tiene un reembolso solicitado o procesado.");
             var amount = request.Amount ?? quote.RefundAmount;
             if (amount <= 0)
                 throw new AppException(StatusCodes.Status400BadRequest, "No hay monto reembolsable.");
+            if (amount > quote.RefundAmount)
+                throw new AppException(StatusCodes.Status400BadRequest, "El monto excede el monto reembolsable.");
 
             _db.RefundTransactions.Add(new RefundTransaction
             {
@@ -231,7 +236,11 @@ public partial class BookingService : IBookingService
                 refund.UpdatedAt = now;
                 if (booking.Status == BookingStatus.refund_requested)
                 {
-                    booking.Status = ResolveCancelledStatusByActor(booking.CancellationActorType);
+                    // A booking that was never cancelled goes back to the status it had before the refund request.
+                    booking.Status = (booking.CancelledAt.HasValue ? null : await _db.BookingStatusHistories
+                            .Where(h => h.BookingId == booking.Id && h.NewStatus == BookingStatus.refund_requested)
+                            .OrderByDescending(h => h.CreatedAt).Select(h => h.OldStatus).FirstOrDefaultAsync(ct))
+                        ?? ResolveCancelledStatusByActor(booking.CancellationActorType);
                     booking.UpdatedAt = now;
                 }
                 break;

@@ -45,6 +45,8 @@ public class ProfessionalOfferingService : IProfessionalOfferingService
         ValidateServicePayload(request.Services);
 
         var serviceIds = request.Services.Select(s => s.ServiceId).Distinct().ToList();
+        if (serviceIds.Count != request.Services.Count)
+            throw new AppException(400, "Servicio(s) repetido(s) en la solicitud.");
 
         var services = await _db.Services
             .Where(s => serviceIds.Contains(s.Id) && s.IsActive)
