@@ -174,9 +174,9 @@ public partial class BookingService : IBookingService
 
         if (action == "request")
         {
-            var quote = await BuildCancellationQuoteAsync(booking, isProfessional || isAdmin, now, ct);
             if (booking.Status is BookingStatus.refund_requested or BookingStatus.refunded)
                 throw new AppException(StatusCodes.Status400BadRequest, "La reserva ya tiene un reembolso solicitado o procesado.");
+            var quote = await BuildCancellationQuoteAsync(booking, isProfessional || isAdmin, now, ct);
             var amount = request.Amount ?? quote.RefundAmount;
             if (amount <= 0)
                 throw new AppException(StatusCodes.Status400BadRequest, "No hay monto reembolsable.");
@@ -237,10 +237,10 @@ public partial class BookingService : IBookingService
                 if (booking.Status == BookingStatus.refund_requested)
                 {
                     // A booking that was never cancelled goes back to the status it had before the refund request.
-                    booking.Status = (booking.CancelledAt.HasValue ? null : await _db.BookingStatusHistories
-                            .Where(h => h.BookingId == booking.Id && h.NewStatus == BookingStatus.refund_requested)
-                            .OrderByDescending(h => h.CreatedAt).Select(h => h.OldStatus).FirstOrDefaultAsync(ct))
-                        ?? ResolveCancelledStatusByActor(booking.CancellationActorType);
+                    var statusBeforeRequest = booking.CancelledAt.HasValue ? null : await _db.BookingStatusHistories
+                        .Where(h => h.BookingId == booking.Id && h.NewStatus == BookingStatus.refund_requested)
+                        .OrderByDescending(h => h.CreatedAt).Select(h => h.OldStatus).FirstOrDefaultAsync(ct);
+                    booking.Status = statusBeforeRequest ?? ResolveCancelledStatusByActor(booking.CancellationActorType);
                     booking.UpdatedAt = now;
                 }
                 break;
