@@ -151,7 +151,6 @@ public class AdminCustomerStatusDto
     public bool IsActive { get; set; }
 }
 
-// request type kept here: AdminCustomersController imports Customers.DTOs but not Customers.Requests
 public class AdminSetCustomerUserStatusRequest
 {
     public bool IsActive { get; set; }

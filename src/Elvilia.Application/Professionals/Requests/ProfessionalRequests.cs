@@ -71,7 +71,7 @@ public class SetLocationStatusRequest
     public bool IsActive { get; set; }
 }
 
-// Item of SetOpeningHoursRequest.Items (no file names this type).
+// Item of SetOpeningHoursRequest.Items.
 public class SetOpeningHourItem
 {
     public short DayOfWeek { get; set; }

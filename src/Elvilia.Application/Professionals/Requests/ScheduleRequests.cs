@@ -22,7 +22,6 @@ public class CreateScheduleRequest
     public bool IsActive { get; set; }
 }
 
-// Items are read with the same members as CreateScheduleRequest.
 public class CreateSchedulesBulkRequest
 {
     public List<CreateScheduleRequest>? Items { get; set; }

@@ -9,7 +9,6 @@ public class CreateServiceRequest
     public string? BackgroundImageUrl { get; set; }
     public int DefaultDurationMin { get; set; }
     public bool IsActive { get; set; }
-    // items read as Locale/Name/Description/Specifications: the shape of ServiceI18nDto
     public List<ServiceI18nDto> I18n { get; set; } = new List<ServiceI18nDto>();
 }
 
@@ -40,7 +39,6 @@ public class CreateServiceCategoryRequest
     public string? Icon { get; set; }
     public string? BackgroundImageUrl { get; set; }
     public bool IsActive { get; set; }
-    // items read as Locale/Name/Description: the shape of ServiceCategoryI18nDto
     public List<ServiceCategoryI18nDto> I18n { get; set; } = new List<ServiceCategoryI18nDto>();
 }
 
