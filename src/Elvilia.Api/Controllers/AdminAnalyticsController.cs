@@ -168,7 +168,7 @@ public class AdminAnalyticsController : ControllerBase
             .Select(c => new
             {
                 CityId = (c.CityId ?? c.DefaultCityId),
-                CountryId = (int?)(c.User.CountryId)
+                CountryId = c.User.CountryId
             })
             .Where(x => x.CityId != null);
 
@@ -279,10 +279,10 @@ public class AdminAnalyticsController : ControllerBase
     private async Task<List<AdminGeoTopZoneDto>> HydrateZonesAsync(
         IEnumerable<(int zoneId, int count)> grouped, CancellationToken ct)
     {
-        var g = grouped.ToList();
-        if (g.Count == 0) return new List<AdminGeoTopZoneDto>();
+        var zoneCounts = grouped.ToList();
+        if (zoneCounts.Count == 0) return new List<AdminGeoTopZoneDto>();
 
-        var zoneIds = g.Select(x => x.zoneId).Distinct().ToList();
+        var zoneIds = zoneCounts.Select(x => x.zoneId).Distinct().ToList();
 
         var zoneMeta = await _db.Zones
             .AsNoTracking()
@@ -302,7 +302,7 @@ public class AdminAnalyticsController : ControllerBase
 
         var zoneMap = zoneMeta.ToDictionary(x => x.ZoneId, x => x);
 
-        return g.Where(x => zoneMap.ContainsKey(x.zoneId))
+        return zoneCounts.Where(x => zoneMap.ContainsKey(x.zoneId))
             .Select(x => new AdminGeoTopZoneDto
             {
                 ZoneId = x.zoneId,

@@ -260,7 +260,7 @@ public class AdminCustomersController : ControllerBase
                 .FirstOrDefaultAsync(ct)
             : null;
 
-        var fn = !string.IsNullOrWhiteSpace(profile.FullName ?? user.FullName)
+        var fullName = !string.IsNullOrWhiteSpace(profile.FullName ?? user.FullName)
             ? (profile.FullName ?? user.FullName)!
             : string.Join(' ', new[] { user.FirstName, user.LastName }
                 .Where(x => !string.IsNullOrWhiteSpace(x)));
@@ -272,7 +272,7 @@ public class AdminCustomersController : ControllerBase
             Email = user.Email,
             FirstName = user.FirstName,
             LastName = user.LastName,
-            FullName = fn,
+            FullName = fullName,
             ProfilePhotoUrl = await _fileStorage.GetReadUrlAsync(
                 profile.ProfilePhotoUrl ?? user.ProfilePhotoUrl ?? string.Empty, ct),
             PhoneCountryCode = profile.PhoneCountryCode ?? user.PhoneCountryCode,

@@ -95,7 +95,6 @@ public class AdminDashboardController : ControllerBase
             .CountAsync(ct);
 
         // Trend KPIs (Yesterday, PrevWeek).
-        // These are additional helpers for the UI; they don't replace the existing fields.
         var bookingsYesterday = await _db.Bookings
             .AsNoTracking()
             .Where(b => b.ScheduledStartUtc >= yesterdayUtc && b.ScheduledStartUtc < todayUtc)
@@ -107,7 +106,6 @@ public class AdminDashboardController : ControllerBase
             .CountAsync(ct);
 
         // Completed/Cancelled (based on current week range).
-        // Backend enum: Completed = 3, Cancelled = 4.
         var bookingsCompletedWeek = await _db.Bookings
             .AsNoTracking()
             .Where(b => b.ScheduledStartUtc >= weekStartUtc && b.ScheduledStartUtc < tomorrowUtc && b.Status == BookingStatus.completed)
@@ -121,7 +119,7 @@ public class AdminDashboardController : ControllerBase
         // Operational buckets.
         var pendingKycDocuments = await _db.ProfessionalKycDocuments
             .AsNoTracking()
-            .Where(d => (int)d.Status == 0) // 0 => Pending (enum in domain)
+            .Where(d => d.Status == KycDocumentStatus.Pending)
             .CountAsync(ct);
 
         var pendingCertificates = await _db.ProfessionalCertificates
@@ -204,7 +202,6 @@ public class AdminDashboardController : ControllerBase
             {
                 Date = g.Key,
                 Total = g.Count(),
-                // Backend enum values: Completed = 3, Cancelled = 4.
                 Completed = g.Count(x => x.Status == BookingStatus.completed),
                 Cancelled = g.Count(x => x.Status == BookingStatus.cancelled || x.Status == BookingStatus.cancelled_customer || x.Status == BookingStatus.cancelled_professional || x.Status == BookingStatus.cancelled_admin || x.Status == BookingStatus.cancelled_other),
             })

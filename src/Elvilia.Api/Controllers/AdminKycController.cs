@@ -213,7 +213,7 @@ public class AdminKycController : ControllerBase
 
         if (parsedStatus.HasValue)
         {
-            baseQuery = baseQuery.Where(x => (int)x.d.Status == (int)parsedStatus.Value);
+            baseQuery = baseQuery.Where(x => x.d.Status == parsedStatus.Value);
         }
 
         if (professionalId.HasValue)

@@ -144,7 +144,7 @@ namespace Elvilia.Api.Controllers
             return NoContent();
         }
 
-        private static void EnsureImage(Microsoft.AspNetCore.Http.IFormFile file, long maxSizeBytes)
+        private static void EnsureImage(IFormFile file, long maxSizeBytes)
         {
             if (file.Length <= 0)
             {

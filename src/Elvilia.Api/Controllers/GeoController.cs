@@ -16,7 +16,7 @@ public class GeoController : ControllerBase
     // PAÍSES
     [HttpGet("currencies")]
     [AllowAnonymous]
-    public async Task<ActionResult<IEnumerable<Elvilia.Application.Geo.DTOs.CurrencyDto>>> GetCurrencies([FromQuery] bool activeOnly = true, CancellationToken ct = default) => Ok(await _service.GetCurrenciesAsync(activeOnly, ct));
+    public async Task<ActionResult<IEnumerable<CurrencyDto>>> GetCurrencies([FromQuery] bool activeOnly = true, CancellationToken ct = default) => Ok(await _service.GetCurrenciesAsync(activeOnly, ct));
 
     [HttpGet("countries")] 
     [AllowAnonymous]

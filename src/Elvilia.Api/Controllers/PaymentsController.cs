@@ -46,12 +46,12 @@ public class PaymentsController : ControllerBase
         var now = DateTime.UtcNow;
         var extension = Path.GetExtension(request.EvidenceFile.FileName);
         var fileName = $"{Guid.NewGuid():N}{extension}";
-        var objectName = $"payments/offline/{now:yyyy}/{now:MM}";
+        var prefix = $"payments/offline/{now:yyyy}/{now:MM}";
         var evidenceUrl = await _fileStorage.UploadAsync(
             request.EvidenceFile.OpenReadStream(),
             fileName,
             request.EvidenceFile.ContentType ?? "application/octet-stream",
-            objectName,
+            prefix,
             ct);
 
         var userId = GetUserId();

@@ -54,7 +54,7 @@ public class ProfessionalAppointmentsController : ControllerBase
 
         if (parsedStatus.HasValue)
         {
-            q = q.Where(b => (int)b.Status == (int)parsedStatus.Value);
+            q = q.Where(b => b.Status == parsedStatus.Value);
         }
 
         var bookings = await q.OrderBy(b => b.ScheduledStartUtc).ToListAsync(ct);
@@ -126,10 +126,10 @@ public class ProfessionalAppointmentsController : ControllerBase
 
     private Guid GetUserId()
     {
-        var v = User.FindFirstValue(ClaimTypes.NameIdentifier)
+        var raw = User.FindFirstValue(ClaimTypes.NameIdentifier)
              ?? User.FindFirstValue("sub");
 
-        if (Guid.TryParse(v, out var id))
+        if (Guid.TryParse(raw, out var id))
             return id;
 
         throw new UnauthorizedAccessException("Usuario no válido.");

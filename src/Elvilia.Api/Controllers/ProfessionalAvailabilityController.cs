@@ -56,7 +56,7 @@ public class ProfessionalAvailabilityController : ControllerBase
 
     private Guid GetUserId()
     {
-        var sub = User.FindFirstValue("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier") ?? User.FindFirstValue("sub");
+        var sub = User.FindFirstValue(ClaimTypes.NameIdentifier) ?? User.FindFirstValue("sub");
         if (Guid.TryParse(sub, out var userId)) return userId;
         throw new UnauthorizedAccessException("Usuario no válido.");
     }
@@ -95,7 +95,7 @@ public class ProfessionalAvailabilityQueryController : ControllerBase
 
     private Guid GetUserId()
     {
-        var sub = User.FindFirstValue("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier") ?? User.FindFirstValue("sub");
+        var sub = User.FindFirstValue(ClaimTypes.NameIdentifier) ?? User.FindFirstValue("sub");
         if (Guid.TryParse(sub, out var userId)) return userId;
         throw new UnauthorizedAccessException("Usuario no válido.");
     }

@@ -104,7 +104,7 @@ public class ProfessionalKycController : ControllerBase
 
     private Guid GetUserId()
     {
-        var sub = User.FindFirstValue("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")
+        var sub = User.FindFirstValue(ClaimTypes.NameIdentifier)
                   ?? User.FindFirstValue("sub");
         if (Guid.TryParse(sub, out var userId)) return userId;
         throw new UnauthorizedAccessException("Invalid user.");

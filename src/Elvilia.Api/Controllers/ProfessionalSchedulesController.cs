@@ -1,4 +1,5 @@
 using Elvilia.Application.Professionals;
+using Elvilia.Application.Professionals.DTOs;
 using Elvilia.Application.Professionals.Requests;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -19,7 +20,7 @@ public class ProfessionalSchedulesController : ControllerBase
 
     [HttpGet]
     [Authorize(Roles = "professional,admin")]
-    public async Task<ActionResult<IEnumerable<Elvilia.Application.Professionals.DTOs.ProfessionalScheduleDto>>> Get(
+    public async Task<ActionResult<IEnumerable<ProfessionalScheduleDto>>> Get(
         Guid professionalId,
         CancellationToken ct)
     {
@@ -30,7 +31,7 @@ public class ProfessionalSchedulesController : ControllerBase
 
     [HttpPost]
     [Authorize(Roles = "professional,admin")]
-    public async Task<ActionResult<Elvilia.Application.Professionals.DTOs.ProfessionalScheduleDto>> Create(
+    public async Task<ActionResult<ProfessionalScheduleDto>> Create(
         Guid professionalId,
         [FromBody] CreateScheduleRequest request,
         CancellationToken ct)
@@ -42,7 +43,7 @@ public class ProfessionalSchedulesController : ControllerBase
 
     [HttpPost("bulk")]
     [Authorize(Roles = "professional,admin")]
-    public async Task<ActionResult<IEnumerable<Elvilia.Application.Professionals.DTOs.ProfessionalScheduleDto>>> CreateBulk(
+    public async Task<ActionResult<IEnumerable<ProfessionalScheduleDto>>> CreateBulk(
         Guid professionalId,
         [FromBody] CreateSchedulesBulkRequest request,
         CancellationToken ct)
@@ -54,7 +55,7 @@ public class ProfessionalSchedulesController : ControllerBase
 
     [HttpPut("{id:long}")]
     [Authorize(Roles = "professional,admin")]
-    public async Task<ActionResult<Elvilia.Application.Professionals.DTOs.ProfessionalScheduleDto>> Update(
+    public async Task<ActionResult<ProfessionalScheduleDto>> Update(
         Guid professionalId,
         long id,
         [FromBody] UpdateScheduleRequest request,
@@ -67,7 +68,7 @@ public class ProfessionalSchedulesController : ControllerBase
 
     [HttpPatch("{id:long}/status")]
     [Authorize(Roles = "professional,admin")]
-    public async Task<ActionResult<Elvilia.Application.Professionals.DTOs.ProfessionalScheduleDto>> SetStatus(
+    public async Task<ActionResult<ProfessionalScheduleDto>> SetStatus(
         Guid professionalId,
         long id,
         [FromBody] SetScheduleStatusRequest request,

@@ -1,4 +1,5 @@
 using Elvilia.Application.Professionals;
+using Elvilia.Application.Professionals.DTOs;
 using Elvilia.Application.Professionals.Requests;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -19,7 +20,7 @@ public class ProfessionalServiceAreasMeController : ControllerBase
 
     [HttpGet]
     [Authorize(Roles = "professional")]
-    public async Task<ActionResult<IEnumerable<Elvilia.Application.Professionals.DTOs.ProfessionalServiceAreaDto>>> Get(
+    public async Task<ActionResult<IEnumerable<ProfessionalServiceAreaDto>>> Get(
         [FromQuery] bool? active,
         CancellationToken ct)
     {
@@ -29,7 +30,7 @@ public class ProfessionalServiceAreasMeController : ControllerBase
 
     [HttpPost]
     [Authorize(Roles = "professional")]
-    public async Task<ActionResult<Elvilia.Application.Professionals.DTOs.ProfessionalServiceAreaDto>> Create(
+    public async Task<ActionResult<ProfessionalServiceAreaDto>> Create(
         [FromBody] CreateProfessionalServiceAreaRequest request,
         CancellationToken ct)
     {
@@ -40,7 +41,7 @@ public class ProfessionalServiceAreasMeController : ControllerBase
 
     [HttpPut("{id:long}")]
     [Authorize(Roles = "professional")]
-    public async Task<ActionResult<Elvilia.Application.Professionals.DTOs.ProfessionalServiceAreaDto>> Update(
+    public async Task<ActionResult<ProfessionalServiceAreaDto>> Update(
         long id,
         [FromBody] UpdateProfessionalServiceAreaRequest request,
         CancellationToken ct)
@@ -52,7 +53,7 @@ public class ProfessionalServiceAreasMeController : ControllerBase
 
     [HttpPatch("{id:long}/status")]
     [Authorize(Roles = "professional")]
-    public async Task<ActionResult<Elvilia.Application.Professionals.DTOs.ProfessionalServiceAreaDto>> SetStatus(
+    public async Task<ActionResult<ProfessionalServiceAreaDto>> SetStatus(
         long id,
         [FromBody] SetProfessionalServiceAreaStatusRequest request,
         CancellationToken ct)

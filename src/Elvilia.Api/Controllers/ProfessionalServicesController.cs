@@ -1,4 +1,5 @@
 using Elvilia.Application.Professionals;
+using Elvilia.Application.Professionals.DTOs;
 using Elvilia.Application.Professionals.Requests;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -19,7 +20,7 @@ public class ProfessionalServicesController : ControllerBase
 
     [HttpPost]
     [Authorize(Roles = "professional,admin")]
-    public async Task<ActionResult<IEnumerable<Elvilia.Application.Professionals.DTOs.ProfessionalServiceDto>>> Create(
+    public async Task<ActionResult<IEnumerable<ProfessionalServiceDto>>> Create(
         Guid professionalId,
         [FromBody] CreateProfessionalServicesRequest request,
         CancellationToken ct)
@@ -31,7 +32,7 @@ public class ProfessionalServicesController : ControllerBase
 
     [HttpGet]
     [Authorize(Roles = "professional,admin")]
-    public async Task<ActionResult<IEnumerable<Elvilia.Application.Professionals.DTOs.ProfessionalServiceDto>>> Get(
+    public async Task<ActionResult<IEnumerable<ProfessionalServiceDto>>> Get(
         Guid professionalId,
         [FromQuery] bool? active,
         [FromQuery] string? locale,
@@ -44,7 +45,7 @@ public class ProfessionalServicesController : ControllerBase
 
     [HttpPut("{professionalServiceId:long}")]
     [Authorize(Roles = "professional,admin")]
-    public async Task<ActionResult<Elvilia.Application.Professionals.DTOs.ProfessionalServiceDto>> Update(
+    public async Task<ActionResult<ProfessionalServiceDto>> Update(
         Guid professionalId,
         long professionalServiceId,
         [FromBody] UpdateProfessionalServiceRequest request,
@@ -57,7 +58,7 @@ public class ProfessionalServicesController : ControllerBase
 
     [HttpPatch("{professionalServiceId:long}")]
     [Authorize(Roles = "professional,admin")]
-    public async Task<ActionResult<Elvilia.Application.Professionals.DTOs.ProfessionalServiceDto>> Patch(
+    public async Task<ActionResult<ProfessionalServiceDto>> Patch(
         Guid professionalId,
         long professionalServiceId,
         [FromBody] PatchProfessionalServiceRequest request,
@@ -70,7 +71,7 @@ public class ProfessionalServicesController : ControllerBase
 
     [HttpPatch("{professionalServiceId:long}/status")]
     [Authorize(Roles = "professional,admin")]
-    public async Task<ActionResult<Elvilia.Application.Professionals.DTOs.ProfessionalServiceDto>> SetStatus(
+    public async Task<ActionResult<ProfessionalServiceDto>> SetStatus(
         Guid professionalId,
         long professionalServiceId,
         [FromBody] SetProfessionalServiceStatusRequest request,
@@ -83,7 +84,7 @@ public class ProfessionalServicesController : ControllerBase
 
     [HttpPut("~/professionals/{professionalId:guid}/locations/{locationId:long}/services")]
     [Authorize(Roles = "professional,admin")]
-    public async Task<ActionResult<IEnumerable<Elvilia.Application.Professionals.DTOs.ProfessionalServiceDto>>> SetLocationServices(
+    public async Task<ActionResult<IEnumerable<ProfessionalServiceDto>>> SetLocationServices(
         Guid professionalId,
         long locationId,
         [FromBody] SetLocationServicesRequest request,

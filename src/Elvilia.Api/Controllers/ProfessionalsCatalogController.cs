@@ -127,9 +127,9 @@ public class ProfessionalsCatalogController : ControllerBase
         // 4. Servicios: Service Defs (+Translations), Currencies, ProfessionalServices
         if (includeServices)
         {
-            var srcProfServices = await _db.ProfessionalServices.AsNoTracking().Where(ps => professionalIds.Contains(ps.ProfessionalId) && ps.IsActive).ToListAsync(ct);
+            var professionalServices = await _db.ProfessionalServices.AsNoTracking().Where(ps => professionalIds.Contains(ps.ProfessionalId) && ps.IsActive).ToListAsync(ct);
 
-            var serviceIds = srcProfServices.Select(s => s.ServiceId).Distinct().ToList();
+            var serviceIds = professionalServices.Select(s => s.ServiceId).Distinct().ToList();
             var serviceDefs = await _db.Services.AsNoTracking().Where(s => serviceIds.Contains(s.Id)).ToListAsync(ct);
             var translations = await _db.ServicesI18n.AsNoTracking().Where(t => serviceIds.Contains(t.ServiceId)).ToListAsync(ct);
             var serviceDefLookup = serviceDefs.ToDictionary(s => s.Id, s => s);
@@ -140,7 +140,7 @@ public class ProfessionalsCatalogController : ControllerBase
                     select new { p.UserId, i.Code })
                 .ToDictionaryAsync(x => x.UserId, x => x.Code, ct);
 
-            var servicesByProfessional = srcProfServices
+            var servicesByProfessional = professionalServices
                 .GroupBy(ps => ps.ProfessionalId)
                 .ToDictionary(g => g.Key, g => g.Select(ps => {
                     var def = serviceDefLookup[ps.ServiceId];
