@@ -111,7 +111,7 @@ public static class DependencyInjection
         });
         services.AddSingleton<IAmazonS3>(sp =>
         {
-            var options = sp.GetRequiredService<Microsoft.Extensions.Options.IOptions<S3StorageOptions>>().Value;
+            var options = sp.GetRequiredService<IOptions<S3StorageOptions>>().Value;
             var region = Amazon.RegionEndpoint.GetBySystemName(options.Region);
             if (!string.IsNullOrWhiteSpace(options.AccessKeyId) && !string.IsNullOrWhiteSpace(options.SecretAccessKey))
             {

@@ -287,7 +287,7 @@ public class AuthService : IAuthService
         string reason,
         CancellationToken ct,
         RefreshToken? previousToken = null,
-        string? previousReplacedByIp = null)
+        string? previousRevokedByIp = null)
     {
         var roles = await _db.UserRoles
             .Where(ur => ur.UserId == user.Id)
@@ -302,7 +302,7 @@ public class AuthService : IAuthService
         if (previousToken != null)
         {
             previousToken.RevokedAt = DateTimeOffset.UtcNow;
-            previousToken.RevokedByIp = previousReplacedByIp ?? clientIp;
+            previousToken.RevokedByIp = previousRevokedByIp ?? clientIp;
             previousToken.ReplacedByToken = tokenHash;
         }
 

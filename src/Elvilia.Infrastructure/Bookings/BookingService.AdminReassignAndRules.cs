@@ -240,9 +240,9 @@ public partial class BookingService : IBookingService
         var hasBooked = await _db.Bookings
             .AsNoTracking()
             .AnyAsync(b => b.ProfessionalId == professionalId &&
-                           (b.Status == Elvilia.Domain.Enums.BookingStatus.awaiting_confirmation ||
-                            b.Status == Elvilia.Domain.Enums.BookingStatus.confirmed ||
-                            b.Status == Elvilia.Domain.Enums.BookingStatus.in_progress) &&
+                           (b.Status == BookingStatus.awaiting_confirmation ||
+                            b.Status == BookingStatus.confirmed ||
+                            b.Status == BookingStatus.in_progress) &&
                            b.ScheduledEndUtc.HasValue &&
                            b.ScheduledStartUtc < endUtc && b.ScheduledEndUtc.Value > startUtc, ct);
         if (hasBooked)
@@ -443,18 +443,18 @@ public partial class BookingService : IBookingService
 
     private async Task<int> GetProfessionalCurrencyId(Guid professionalId, CancellationToken ct)
     {
-        var profile = await _db.ProfessionalProfiles
+        var currencyId = await _db.ProfessionalProfiles
             .AsNoTracking()
             .Where(p => p.UserId == professionalId)
             .Select(p => p.DefaultCurrencyId)
             .FirstOrDefaultAsync(ct);
 
-        if (profile == 0)
+        if (currencyId == 0)
         {
             throw new AppException(404, "Moneda del profesional no encontrada.");
         }
 
-        return profile;
+        return currencyId;
     }
 
     private async Task<int> GetProfessionalCountryId(Guid professionalId, CancellationToken ct)

@@ -36,7 +36,7 @@ public partial class BookingService : IBookingService
 
     private async Task<string> GetServicePublicNameAsync(int serviceId, CancellationToken ct)
     {
-        var name = await _db.Services
+        return await _db.Services
             .AsNoTracking()
             .Where(s => s.Id == serviceId)
             .Select(s =>
@@ -44,6 +44,5 @@ public partial class BookingService : IBookingService
                     .FirstOrDefault()
                 ?? s.Slug)
             .FirstOrDefaultAsync(ct);
-        return name;
     }
 }

@@ -4,7 +4,6 @@ using Elvilia.Domain.Entities;
 using Elvilia.Domain.Enums;
 using Microsoft.EntityFrameworkCore;
 using System.Linq;
-// Ensure Ef.Attribute resolves to Elvilia.Domain.Entities.Attribute.
 
 namespace Elvilia.Infrastructure.Bookings;
 
@@ -133,10 +132,9 @@ public partial class BookingService : IBookingService
             if (!replacementLocations.TryGetValue(candidate.ProfessionalId, out var replacementLocation))
                 continue;
             professionalLocationId = replacementLocation.Id;
-            var fullAddress = string.IsNullOrWhiteSpace(replacementLocation.AddressLine2)
+            professionalLocationAddress = string.IsNullOrWhiteSpace(replacementLocation.AddressLine2)
                 ? replacementLocation.AddressLine1
                 : $"{replacementLocation.AddressLine1}, {replacementLocation.AddressLine2}";
-            professionalLocationAddress = fullAddress;
         }
 
         var profile = profiles[candidate.ProfessionalId];

@@ -48,11 +48,11 @@ public class CartService : ICartService
         if (professionalService is null || !professionalService.IsActive)
             throw new AppException(404, "Servicio profesional no encontrado.");
 
-        var service = await _db.Services
+        var serviceIsActive = await _db.Services
             .AsNoTracking()
             .AnyAsync(s => s.Id == professionalService.ServiceId && s.IsActive, ct);
 
-        if (!service)
+        if (!serviceIsActive)
             throw new AppException(400, "El servicio está inactivo.");
 
         var cart = await _db.Carts
@@ -100,13 +100,13 @@ public class CartService : ICartService
 
         await _db.SaveChangesAsync(ct);
 
-        var dtoCart = await CleanupInvalidItemsAsync(cart, ct);
-        if (dtoCart is null)
+        var cleanedCart = await CleanupInvalidItemsAsync(cart, ct);
+        if (cleanedCart is null)
         {
             return new CartDto();
         }
 
-        return await MapCartAsync(dtoCart, locale, ct);
+        return await MapCartAsync(cleanedCart, locale, ct);
     }
 
     public async Task<CartDto> UpdateItemAsync(Guid userId, long itemId, UpdateCartItemRequest request, string locale, CancellationToken ct = default)
@@ -131,13 +131,13 @@ public class CartService : ICartService
 
         await _db.SaveChangesAsync(ct);
 
-        var dtoCart = await CleanupInvalidItemsAsync(cart, ct);
-        if (dtoCart is null)
+        var cleanedCart = await CleanupInvalidItemsAsync(cart, ct);
+        if (cleanedCart is null)
         {
             return new CartDto();
         }
 
-        return await MapCartAsync(dtoCart, locale, ct);
+        return await MapCartAsync(cleanedCart, locale, ct);
     }
 
     public async Task RemoveItemAsync(Guid userId, long itemId, CancellationToken ct = default)

@@ -74,7 +74,7 @@ public class ProfessionalOfferingService : IProfessionalOfferingService
             ServiceId       = s.ServiceId,
             CountryId       = professional.CountryId,
             DurationMin     = s.DurationMin,
-            PriceAmount     = (decimal)s.PriceAmount,
+            PriceAmount     = s.PriceAmount,
             Description     = s.Description?.Trim(),
             Specifications  = s.Specifications?.Trim(),
             IsHomeService   = s.IsHomeService,
@@ -180,7 +180,7 @@ public class ProfessionalOfferingService : IProfessionalOfferingService
             ?? throw new AppException(404, "Servicio profesional no encontrado.");
 
         entity.DurationMin   = request.DurationMin;
-        entity.PriceAmount   = (decimal)request.PriceAmount;
+        entity.PriceAmount   = request.PriceAmount;
         entity.Description   = request.Description?.Trim();
         entity.Specifications = request.Specifications?.Trim();
         entity.IsHomeService = request.IsHomeService;
@@ -222,7 +222,7 @@ public class ProfessionalOfferingService : IProfessionalOfferingService
             ?? throw new AppException(404, "Servicio profesional no encontrado.");
 
         var durationMin   = request.DurationMin   ?? entity.DurationMin;
-        var priceAmount   = request.PriceAmount   is { } price ? (decimal)price : entity.PriceAmount;
+        var priceAmount   = request.PriceAmount   ?? entity.PriceAmount;
         var isHomeService = request.IsHomeService ?? entity.IsHomeService;
         var isInSalon     = request.IsInSalon     ?? entity.IsInSalon;
 

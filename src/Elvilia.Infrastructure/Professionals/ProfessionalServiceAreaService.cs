@@ -1,3 +1,4 @@
+using Elvilia.Application.Exceptions;
 using Elvilia.Application.Professionals;
 using Elvilia.Application.Professionals.DTOs;
 using Elvilia.Application.Professionals.Requests;
@@ -27,7 +28,7 @@ public class ProfessionalServiceAreaService : IProfessionalServiceAreaService
                 .AnyAsync(a => a.ProfessionalId == professionalId && a.ZoneId == request.ZoneId.Value, ct);
             if (exists)
             {
-                throw new Application.Exceptions.AppException(409, "Service area for that zone already exists.");
+                throw new AppException(409, "Service area for that zone already exists.");
             }
         }
 
@@ -65,7 +66,7 @@ public class ProfessionalServiceAreaService : IProfessionalServiceAreaService
         var entity = await _db.ProfessionalServiceAreas.FirstOrDefaultAsync(a => a.Id == id && a.ProfessionalId == professionalId, ct);
         if (entity is null)
         {
-            throw new Application.Exceptions.AppException(404, "Service area not found.");
+            throw new AppException(404, "Service area not found.");
         }
 
         if (request.ZoneId.HasValue)
@@ -75,7 +76,7 @@ public class ProfessionalServiceAreaService : IProfessionalServiceAreaService
                 .AnyAsync(a => a.Id != id && a.ProfessionalId == professionalId && a.ZoneId == request.ZoneId.Value, ct);
             if (exists)
             {
-                throw new Application.Exceptions.AppException(409, "Service area for that zone already exists.");
+                throw new AppException(409, "Service area for that zone already exists.");
             }
         }
 
@@ -94,7 +95,7 @@ public class ProfessionalServiceAreaService : IProfessionalServiceAreaService
         var entity = await _db.ProfessionalServiceAreas.FirstOrDefaultAsync(a => a.Id == id && a.ProfessionalId == professionalId, ct);
         if (entity is null)
         {
-            throw new Application.Exceptions.AppException(404, "Service area not found.");
+            throw new AppException(404, "Service area not found.");
         }
 
         entity.IsActive = isActive;
@@ -109,7 +110,7 @@ public class ProfessionalServiceAreaService : IProfessionalServiceAreaService
         var entity = await _db.ProfessionalServiceAreas.FirstOrDefaultAsync(a => a.Id == id && a.ProfessionalId == professionalId, ct);
         if (entity is null)
         {
-            throw new Application.Exceptions.AppException(404, "Service area not found.");
+            throw new AppException(404, "Service area not found.");
         }
 
         entity.IsActive = false;
@@ -121,7 +122,7 @@ public class ProfessionalServiceAreaService : IProfessionalServiceAreaService
         var exists = await _db.ProfessionalProfiles.AsNoTracking().AnyAsync(p => p.UserId == professionalId, ct);
         if (!exists)
         {
-            throw new Application.Exceptions.AppException(404, "Professional not found.");
+            throw new AppException(404, "Professional not found.");
         }
     }
 
@@ -130,7 +131,7 @@ public class ProfessionalServiceAreaService : IProfessionalServiceAreaService
         var exists = await _db.Zones.AsNoTracking().AnyAsync(z => z.Id == zoneId, ct);
         if (!exists)
         {
-            throw new Application.Exceptions.AppException(400, $"Zone {zoneId} not found.");
+            throw new AppException(400, $"Zone {zoneId} not found.");
         }
     }
 

@@ -132,9 +132,9 @@ public class ReferralService : IReferralService
             })
             .ToListAsync(ct);
 
-        var userIds = rows.Select(x => x.ReferrerUserId).Distinct().ToArray();
+        var referrerUserIds = rows.Select(x => x.ReferrerUserId).Distinct().ToArray();
         var referredUserIds = rows.Select(x => x.ReferredUserId).Distinct().ToArray();
-        var allUserIds = userIds.Concat(referredUserIds).Distinct().ToArray();
+        var allUserIds = referrerUserIds.Concat(referredUserIds).Distinct().ToArray();
 
         var users = await _db.Users.AsNoTracking()
             .Where(u => allUserIds.Contains(u.Id))
